@@ -1,0 +1,25 @@
+namespace DorbeBex.BLL
+{
+    /// <summary>
+    /// Shared lock object and busy flag pairs. Only KqJLDealAddLoack is used by the shown code, in
+    /// AddDBTime.
+    /// </summary>
+    public static class LogManageLoack
+    {
+        public static object objLock = new object();
+        public static bool Processing=false;
+    }
+    public static class KqJLDealLoack
+    {
+        public static object objLock = new object();
+        public static bool Processing = false;
+    }
+    /// <summary>
+    /// Processing is read outside objLock, so it only skips callers; it does not order them.
+    /// </summary>
+    public static class KqJLDealAddLoack
+    {
+        public static object objLock = new object();
+        public static bool Processing = false;
+    }
+}

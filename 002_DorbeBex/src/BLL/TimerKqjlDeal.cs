@@ -1,0 +1,141 @@
+using System;
+using System.Configuration;
+using System.Collections.Generic;
+using System.Timers;
+using DorbeBex.Model;
+using DBUtility;
+
+namespace DorbeBex.BLL
+{
+    /// <summary>
+    /// Runs the record-processing procedures once per tick for each database whose records are due.
+    /// </summary>
+    public class TimerKqjlDeal
+    {
+        public string db_name;
+        //处理时间  
+        private static int stime= ConfigurationManager.AppSettings["timer_KqJLDeal"] == null ? 120 : int.Parse(ConfigurationManager.AppSettings["timer_KqJLDeal"].ToString());
+        private Timer timer = new Timer(60*1000);
+        public static Dictionary<string, DBTimeInfo> dicDB = new Dictionary<string, DBTimeInfo>();
+
+        //启动服务
+        public void OnStart()
+        {
+            //创建一个定时器
+            timer.Elapsed +=
+                new ElapsedEventHandler(timer_Elapsed);
+            timer.AutoReset = true;
+            //打开timer
+            timer.Enabled = true;
+        }
+
+        //添加数据库时间
+        public static void AddDBTime(LTPCache _mac)
+        {
+            // A check outside the lock. While another caller holds the flag this call returns
+            // without marking anything, so a contact can be skipped without notice.
+            if (!KqJLDealAddLoack.Processing)
+            {
+                //添加锁信息
+                lock (KqJLDealAddLoack.objLock)
+                {
+                    try
+                    {
+                        KqJLDealAddLoack.Processing = true;
+                        DateTime dte = DateTime.Now;
+                        //数据库已存在则更新处理标记
+                        if (dicDB.ContainsKey(_mac.DBName))
+                        {
+                            DBTimeInfo info = dicDB[_mac.DBName];
+                            //如果结果为已超时
+                            if (info.dte.AddSeconds(stime) < dte)
+                            {
+                                dicDB[_mac.DBName].update = true;
+                            }
+                            else
+                            {
+                                dicDB[_mac.DBName].update = false;
+                            }
+                        }
+                        else
+                        {
+                            // A database seen for the first time is due at the next tick.
+                            dicDB.Add(_mac.DBName, new DBTimeInfo(_mac.DBName, dte, true));
+                        }
+                        KqJLDealAddLoack.Processing = false;
+                    }
+                    catch (Exception)
+                    {
+                        LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【KqJLDeal】设备：{0}更新设备记录处理时间异常", _mac.machine_sn));
+                        KqJLDealAddLoack.Processing = false;
+                    }
+                }
+            }
+        }
+
+        //执行时间
+        private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            string sql_1 = "";
+            string sql_2 = "";
+            //记录执行超时的数据库名称
+            foreach (string db in dicDB.Keys)
+            {
+                try
+                {
+                    if (dicDB[db].update)
+                    {
+                        DBTimeInfo info = dicDB[db];
+                        // Modes "2" and "3" name the database in the call. Modes "1" and "4" use
+                        // the default database of the connection, whatever db is.
+                        if (TDM.DataFunction == "2" || TDM.DataFunction == "3")
+                        {
+                            sql_1 = string.Format(" exec [{0}].dbo.P_KqJLDeal", db);
+                            sql_2 = string.Format(" exec [{0}].dbo.P_KqPhotoesDeal", db);
+                        }
+                        else if (TDM.DataFunction == "1" || TDM.DataFunction == "4")
+                        {
+                            sql_1 = " exec dbo.P_KqJLDeal";
+                            sql_2 = " exec dbo.P_KqPhotoesDeal";
+                        }
+                        else
+                        {
+                            // Mode "0" and other values run only the _YKT procedure. sql_2 may
+                            // still hold a statement from an earlier database in the same tick, or
+                            // be empty.
+                            sql_1 = " exec dbo.P_KqJLDeal_YKT";
+                        }
+                        //1、更新时间
+                        dicDB[db].dte = DateTime.Now;
+                        dicDB[db].update = false;
+                        //2、执行处理记录
+                        RunProcedure(sql_1, db);
+                        RunProcedure(sql_2, db);
+                        if (TDM.DataFunction != "0")
+                        {
+                            LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【DealKqJl】数据库{0}处理考勤记录到正式表成功", db));
+                        }
+                    }
+                }
+                catch (Exception ex1)
+                {
+                    LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【DealKqJl】数据库{0}处理考勤记录到正式表异常，异常信息如下：{1}",db, ex1.Message + ex1.StackTrace));
+                }
+            }   
+        }
+
+        private static void RunProcedure(string ProcedureName,string db)
+        {
+            try
+            {
+                // This is run as plain SQL text, so ProcedureName must be a full "exec ..."
+                // statement.
+                DbHelperSQL.ExecuteSql(ProcedureName);
+            }
+            catch (Exception ex)
+            {
+                LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("执行【{0}】数据库{1}处理考勤记录到正式表异常，异常信息如下：{2}", ProcedureName,db, ex.Message + ex.StackTrace));
+            }
+        }
+    }
+}
