@@ -146,7 +146,7 @@ namespace DorbeBex.BLL
                         catch (Exception mye)
                         {
                             //如果异常，则记录日志信息，但不剔除处理                            
-                            LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("设备12秒钟短时间同个人重复识别排重异常，结果集user_id：{0}，recog_time：{1},sn:{2},DateTime.Now：{3}；异常信息如下:{4}", model.user_id, model.recog_time, model.sn, DateTime.Now.ToString("yyyy-MM-dd HH:mm"), mye.Message), mac.DBName);
+                            LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("设备12秒钟短时间同个人重复识别排重异常，结果集user_id：{0}，recog_time：{1},sn:{2},DateTime.Now：{3}；异常信息如下:{4}", model.user_id, model.recog_time, model.sn, DateTime.Now.ToString("yyyy-MM-dd HH:mm"), mye.Message), mac.DBName);
                         }  
                     }
                     //对体温数据进行处理
@@ -174,7 +174,7 @@ namespace DorbeBex.BLL
                     {
                         // A record whose sn differs from the session's terminal is logged and not
                         // stored.
-                        LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("接受设备识别结果repsonsedata.sn：{0}，model.sn：{1},mac.machine_sn:{2}", mac.machine_sn, model.sn, mac.machine_sn), mac.DBName);
+                        LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("接受设备识别结果repsonsedata.sn：{0}，model.sn：{1},mac.machine_sn:{2}", mac.machine_sn, model.sn, mac.machine_sn), mac.DBName);
                     }
                     else
                     {
@@ -183,7 +183,7 @@ namespace DorbeBex.BLL
                         {
                             // Only times from six months ago up to 15 minutes ahead are stored;
                             // anything else is logged and dropped.
-                            LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("设备识别记录时间异常，结果集user_id：{0}，recog_time：{1},sn:{2},DateTime.Now：{3}", model.user_id, model.recog_time, model.sn, DateTime.Now.ToString("yyyy-MM-dd HH:mm")), mac.DBName);
+                            LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("设备识别记录时间异常，结果集user_id：{0}，recog_time：{1},sn:{2},DateTime.Now：{3}", model.user_id, model.recog_time, model.sn, DateTime.Now.ToString("yyyy-MM-dd HH:mm")), mac.DBName);
                         }
                         else
                         {
@@ -426,7 +426,7 @@ namespace DorbeBex.BLL
                                                         );
                                                     // The full statement is logged before it runs, so a
                                                     // failed insert can be traced.
-                                                    LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), sql_1);
+                                                    LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), sql_1);
                                                     DBUtility.DbHelperSQL.ExecuteSql(sql_1);
                                                     addKqLog = true;
                                                 }

@@ -66,7 +66,7 @@ namespace DorbeBex.BLL
                     }
                     catch (Exception)
                     {
-                        LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【KqJLDeal】设备：{0}更新设备记录处理时间异常", _mac.machine_sn));
+                        LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【KqJLDeal】设备：{0}更新设备记录处理时间异常", _mac.machine_sn));
                         KqJLDealAddLoack.Processing = false;
                     }
                 }
@@ -113,13 +113,13 @@ namespace DorbeBex.BLL
                         RunProcedure(sql_2, db);
                         if (TDM.DataFunction != "0")
                         {
-                            LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【DealKqJl】数据库{0}处理考勤记录到正式表成功", db));
+                            LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【DealKqJl】数据库{0}处理考勤记录到正式表成功", db));
                         }
                     }
                 }
                 catch (Exception ex1)
                 {
-                    LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【DealKqJl】数据库{0}处理考勤记录到正式表异常，异常信息如下：{1}",db, ex1.Message + ex1.StackTrace));
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【DealKqJl】数据库{0}处理考勤记录到正式表异常，异常信息如下：{1}",db, ex1.Message + ex1.StackTrace));
                 }
             }   
         }
@@ -134,7 +134,7 @@ namespace DorbeBex.BLL
             }
             catch (Exception ex)
             {
-                LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("执行【{0}】数据库{1}处理考勤记录到正式表异常，异常信息如下：{2}", ProcedureName,db, ex.Message + ex.StackTrace));
+                LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("执行【{0}】数据库{1}处理考勤记录到正式表异常，异常信息如下：{2}", ProcedureName,db, ex.Message + ex.StackTrace));
             }
         }
     }

@@ -62,7 +62,7 @@ namespace DorbeBex.BLL
             {
                 // dicMac has no lock. A failed access from two threads is only logged, and that
                 // contact is lost.
-                LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【MacTime】设备：{0}更新设备时间异常", _mac.machine_sn));
+                LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【MacTime】设备：{0}更新设备时间异常", _mac.machine_sn));
             }
         }
 
@@ -100,14 +100,14 @@ namespace DorbeBex.BLL
                         // Writes only one log line per tick, outside mode "0".
                         if (TDM.DataFunction != "0" && num == 0)
                         {
-                            LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【UpdateConTime】设备时间更新", mt.mac.DBName));
+                            LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【UpdateConTime】设备时间更新", mt.mac.DBName));
                         }
                         num++;
                     }
                 }
                 catch (Exception ex1)
                 {
-                    LogManage.WriteLog(AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【UpdateConTime】设备：{0}更新设备时间异常，异常信息如下：{1}",_sn, ex1.Message + ex1.StackTrace));
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【UpdateConTime】设备：{0}更新设备时间异常，异常信息如下：{1}",_sn, ex1.Message + ex1.StackTrace));
                 }
             }                
         }
