@@ -7,8 +7,8 @@ CREATE TABLE dbo.IntDevServe (
     ServeName nvarchar(50), ServeDes nvarchar(100), ServePath nvarchar(100), ServeStatu nvarchar(100),
     StartTime datetime, EndTime datetime, IsEnable bit, SpanTime int)
 
-INSERT INTO dbo.IntDevServe (ServeName, ServeDes, ServePath, ServeStatu, IsEnable, SpanTime)
-VALUES (N'DorbeBex', N'汉王云服务', N'', N'', 1, 5)
+INSERT INTO dbo.IntDevServe (ServeName, ServeDes, ServePath, ServeStatu, StartTime, EndTime, IsEnable, SpanTime)
+VALUES (N'DorbeBex', N'汉王云服务', N'', N'结束服务', getdate(), getdate(), 1, 5)
 
 CREATE TABLE dbo.SysLog (
     ID int IDENTITY(1,1) PRIMARY KEY,

@@ -131,7 +131,7 @@ namespace DorbeBex
 
         public void StopSelf()
         {
-            ServiceController sc = new ServiceController("Service1");
+            ServiceController sc = new ServiceController("DorbeBex");
             //判断服务的状态
             if (sc.Status.Equals(ServiceControllerStatus.Running))
             {
@@ -686,7 +686,7 @@ namespace DorbeBex
 
                                 opercomm_update = string.Format(
                                    @"
-                                    IF NOT EXISTS(SELECT 8 FROM [{6}].dbo.MachineEmp WHERE Kaoqinhao ='{0}' AND machine_sn='{1}')
+                                    IF NOT EXISTS(SELECT 8 FROM [{6}].dbo.MachineEmp WHERE Kaoqinhao ='{1}' AND machine_sn='{0}')
                                     begin
                                     INSERT INTO [{6}].dbo.MachineEmp(machine_sn,Kaoqinhao,MacEmpName,AddTime,IC,IdCard,hasface,comid,face_template) VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{7}',{8},'{9}')
                                     end ",

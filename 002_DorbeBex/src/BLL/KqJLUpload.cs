@@ -314,6 +314,7 @@ namespace DorbeBex.BLL
                                 case "3":
                                     // In mode "3" the employee ID always comes from GetEmpID and
                                     // overrides any EmpID the caller passed.
+                                    EmpInfo.GetDBEmpList(mac);
                                     _Eid = EmpInfo.GetEmpID(mac, model.user_id);
                                     // This checks for null, not empty, so an empty photoes still
                                     // tries to save an image.
@@ -431,7 +432,7 @@ namespace DorbeBex.BLL
                                                     addKqLog = true;
                                                 }
                                                 //处理校园离开进入状态
-                                                if (mac.InSchool.Equals("1"))
+                                                if (mac.InSchool.Equals(1))
                                                 {
                                                     // lasttime<'{1}' keeps an older scan that arrives
                                                     // late from overwriting a newer in/out state.
@@ -454,7 +455,7 @@ namespace DorbeBex.BLL
                                                     mac.inout
                                                     );
                                                 DBUtility.DbHelperSQL.ExecuteSql(sql_1);
-                                                if (mac.InSchool.Equals("1"))
+                                                if (mac.InSchool.Equals(1))
                                                 {
                                                     sql_1 = string.Format("UPDATE [" + mac.DBName + "].dbo.EmpInfo SET inout='{0}',lasttime='{1}' WHERE Kaoqinhao='{2}'  and lasttime<'{1}'", mac.inout, model.recog_time, SqlStr(model.user_id));
                                                     DBUtility.DbHelperSQL.ExecuteSql(sql_1);
