@@ -1,6 +1,5 @@
 using System;
-using System.Web;
-using System.Web.Caching;
+using System.Runtime.Caching;
 
 namespace LTP.Common
 {
@@ -10,19 +9,28 @@ namespace LTP.Common
     public class DataCache
     {
         /// <summary>
-        /// 获取当前应用程序指定CacheKey的Cache值，没有时为null
+        /// 获取当前应用程序指定CacheKey的Cache值，没有或已过期时为null
         /// </summary>
         public static object GetCache(string CacheKey)
         {
-            return HttpRuntime.Cache[CacheKey];
+            return MemoryCache.Default.Get(CacheKey);
         }
 
         /// <summary>
-        /// 设置当前应用程序指定CacheKey的Cache值，到期后移除
+        /// 设置当前应用程序指定CacheKey的Cache值：slidingExpiration 为零时到 absoluteExpiration 过期，否则闲置该时长后过期
         /// </summary>
         public static void SetCache(string CacheKey, object objObject, DateTime absoluteExpiration, TimeSpan slidingExpiration)
         {
-            HttpRuntime.Cache.Insert(CacheKey, objObject, null, absoluteExpiration, slidingExpiration);
+            CacheItemPolicy policy = new CacheItemPolicy();
+            if (slidingExpiration > TimeSpan.Zero)
+            {
+                policy.SlidingExpiration = slidingExpiration;
+            }
+            else
+            {
+                policy.AbsoluteExpiration = absoluteExpiration;
+            }
+            MemoryCache.Default.Set(CacheKey, objObject, policy);
         }
     }
 }

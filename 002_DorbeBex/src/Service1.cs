@@ -647,6 +647,7 @@ namespace DorbeBex
                     string sn = deviceJjo["sn"].ToString();
 
                     opercomm_update = opercomm_update + " update "+mac.DBName1+"machines set edition='" + SqlLiteral(edition) + "',ip='" + SqlLiteral(ip) + "',record_count='" + SqlLiteral(real_facerecord) + "',usercount='" + SqlLiteral(real_faceregist) + "' where machine_sn='" + SqlLiteral(sn) + "'";
+                    DBUtility.DbHelperSQL.ExecuteSql(opercomm_update);
                 }
                 //添加比对
                 else if (PARAM.IndexOf("fids") > 1)
