@@ -28,7 +28,7 @@ namespace DorbeBex.Tests
     }
 
     /// <summary>
-    /// The SQL Server stand-in with the site database DorbeBex and the company databases C1 and C2,
+    /// The SQL Server stand-in with the site database DorbeBex and the company databases C1 to C3,
     /// and HWTcpServer opened in this process as the program opens it (ports of App.config).
     /// </summary>
     public sealed class ServiceFixture : IDisposable
@@ -40,8 +40,8 @@ namespace DorbeBex.Tests
 
         public ServiceFixture()
         {
-            sql = StartSql(SqlPort, "DorbeBex", "C1", "C2");
-            Db.Exec("INSERT INTO Enterprise (Code, DBName, Status) VALUES (@p0, @p1, 1), (@p2, @p3, 1)", "E001", "C1", "E002", "C2");
+            sql = StartSql(SqlPort, "DorbeBex", "C1", "C2", "C3");
+            Db.Exec("INSERT INTO Enterprise (Code, DBName, Status) VALUES (@p0, @p1, 1), (@p2, @p3, 1), (@p4, @p5, 1)", "E001", "C1", "E002", "C2", "E003", "C3");
             Server = new HWTcpServer();
             Server.open();
             // open() starts a thread that spins while IsServerRunning holds: end it, the listeners stay.
