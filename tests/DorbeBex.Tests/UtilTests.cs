@@ -126,7 +126,8 @@ namespace DorbeBex.Tests
                 Assert.Equal("aes text", Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(encrypted, 0, encrypted.Length)));
             }
             Assert.Null(HW.AesEncrypt("", "0123456789abcdef"));
-            Assert.InRange(long.Parse(HW.GetTimeStamp()), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            Assert.InRange(long.Parse(HW.GetTimeStamp()), now - 1, now + 2);
             Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1700000000000).LocalDateTime, HW.TicksToDate(1700000000000));
             Assert.Equal("a=1&b=2&c=3", HW.getParamSrc(new Dictionary<string, string> { { "c", "3" }, { "a", "1" }, { "b", "2" } }));
         }
@@ -172,7 +173,8 @@ namespace DorbeBex.Tests
             Assert.Equal("对称加密", Util.Decode(Util.Encode("对称加密", TripleDesKey), TripleDesKey));
             Assert.Throws<Exception>(() => Util.Decode("not base64!", TripleDesKey));
             Assert.Equal("secret", Util.MD5Decrypt(DesHex("secret"), DesKey));
-            Assert.InRange(long.Parse(Util.GetTimeStamp()), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            Assert.InRange(long.Parse(Util.GetTimeStamp()), now - 1, now + 2);
             Assert.Equal("a=1&b=2", Util.getParamSrc(new Dictionary<string, string> { { "b", "2" }, { "a", "1" } }));
         }
     }
