@@ -49,8 +49,10 @@ class TdsConnection
                 }
             }
         }
-        catch (IOException)
+        catch (Exception ex)
         {
+            // A connection that fails ends alone; the listener serves the others.
+            if (ex is not IOException) Console.Error.WriteLine(ex);
         }
         finally
         {
