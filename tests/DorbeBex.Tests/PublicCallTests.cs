@@ -120,9 +120,14 @@ namespace DorbeBex.Tests
             {
                 sn = mac.machine_sn, user_id = id, recog_time = time.ToString("yyyy-MM-dd HH:mm:ss"), photoes = ServiceFixture.Photo(), photo = "", temperature = temperature
             };
-            KqJLUpload.AddJL(mac, new List<AcceptLogsItem> { Item("K067", ""), Item("K068", "") }, "", "photoes");
-            Assert.Equal(new[] { "K066", "K067", "K068" },
-                Db.Rows("SELECT BadgeNumber FROM KqJLLS_temp WHERE machine_sn=@p0 ORDER BY BadgeNumber", mac.machine_sn).Rows.Cast<DataRow>().Select(r => (string)r[0]));
+            List<AcceptLogsItem> list = new List<AcceptLogsItem> { Item("K067", ""), Item("K068", "") };
+            list[1].photoes = "";
+            KqJLUpload.AddJL(mac, list, "", "photoes");
+            DataTable rows = Db.Rows("SELECT BadgeNumber, photopath, photoname FROM KqJLLS_temp WHERE machine_sn=@p0 ORDER BY BadgeNumber", mac.machine_sn);
+            Assert.Equal(new[] { "K066", "K067", "K068" }, rows.Rows.Cast<DataRow>().Select(r => (string)r[0]));
+            // K068 has no photo, so it keeps none of K067's
+            Assert.EndsWith("-K067.JPEG", (string)rows.Rows[1]["photoname"]);
+            Assert.Equal(new object[] { "", "" }, new[] { rows.Rows[2]["photopath"], rows.Rows[2]["photoname"] });
 
             mac = cache.GetCache(ServiceFixture.Register("4", area: "16"));
             KqJLUpload.AddJL(mac, new List<AcceptLogsItem> { Item("K088", "36.5") }, 88, "", "", "photoes");

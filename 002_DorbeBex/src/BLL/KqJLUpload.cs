@@ -82,8 +82,6 @@ namespace DorbeBex.BLL
             //如果文件为空，则不再进行
             if (list.Count > 0)
             {
-                // These keep their values across loop turns. A record without a photo can
-                // therefore write the previous record's path and file name.
                 string serverPath = "";
                 string CurrentfileName = "";
                 string CurrentfilePathName = "";
@@ -95,6 +93,8 @@ namespace DorbeBex.BLL
                 string sql_1 = "";
                 for (var i = 0; i < list.Count; i++)
                 {
+                    serverPath = "";
+                    CurrentfileName = "";
                     AcceptLogsItem model = new AcceptLogsItem();
                     model = list[i];
                     // recog_time must parse, or DateTime.Parse throws and the remaining records in
@@ -546,8 +546,6 @@ namespace DorbeBex.BLL
                                     {
                                         //原始记录
                                         sql = "insert into[" + mac.DBName + "].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,temperature, Photopath, Photoname)\r\n                                values ('{0}','{1}',0,4,{2},{3},'{4}',{5},'{6}','{7}')";
-                                        // serverPath and CurrentfileName may come from an earlier
-                                        // record when this one had no photo.
                                         sql_1 = string.Format(
                                             sql,
                                             SqlStr(model.user_id),
