@@ -64,13 +64,20 @@ namespace DorbeBex.Tests
         {
             const string sn = "84E0F42000000001";
             string today = DateTime.Now.ToString("yyyyMMdd");
-            string key = (string)typeof(HW).GetMethod("GenYFKey", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { int.Parse(today), sn });
+            string Key(string date, string serial) => (string)typeof(HW).GetMethod("GenYFKey", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { int.Parse(date), serial });
+            string key = Key(today, sn);
             string error = "";
             Assert.True(HW.ValidYFEncode(today + HW.YFEncode(key, sn), sn, ref error));
             Assert.False(HW.ValidYFEncode(today + HW.YFEncode(key, "other"), sn, ref error));
             Assert.Equal("令牌校验错误", error);
             Assert.False(HW.ValidYFEncode("20000101" + HW.YFEncode(key, sn), sn, ref error));
             Assert.Equal("令牌日期部分有误", error);
+            // Yesterday's token still holds (also on the first of a month); one dated ahead does not, nor the key that is no setting.
+            string yesterday = DateTime.Today.AddDays(-1).ToString("yyyyMMdd"), ahead = DateTime.Today.AddYears(1).ToString("yyyyMMdd");
+            Assert.True(HW.ValidYFEncode(yesterday + HW.YFEncode(Key(yesterday, sn), sn), sn, ref error));
+            Assert.False(HW.ValidYFEncode(ahead + HW.YFEncode(Key(ahead, sn), sn), sn, ref error));
+            Assert.Equal("令牌日期部分有误", error);
+            Assert.False(HW.ValidYFEncode("public-key-placeholder", sn, ref error));
             Assert.True(HW.IsYuFan(sn));
             Assert.False(HW.IsYuFan("84E0F42"));
             Assert.Equal("900150983CD24FB0D6963F7D28E17F72", HW.YFEncode("abc"));

@@ -22,7 +22,7 @@ namespace DBUtilityHW
     /// </summary>
     public static class Util
     {
-        private static readonly string PublicKey = "public-key-placeholder";
+        private static readonly string PublicKey = ConfigurationManager.AppSettings["YFPublicKey"];
         public static class ModelConvertHelper<T> where T : new()
         {
             public static List<T> ConvertToModel(DataTable dt)
@@ -1002,12 +1002,12 @@ namespace DBUtilityHW
             bool result = false;
             try
             {
-                if (headToken.ToLower() == PublicKey) return true;//后台升级未生成key时使用静态key
+                if (!string.IsNullOrEmpty(PublicKey) && string.Equals(headToken, PublicKey, StringComparison.OrdinalIgnoreCase)) return true;//后台升级未生成key时使用设置YFPublicKey中的静态key
                 int currdate = int.Parse(headToken.Substring(0, 8));
-                int dte = int.Parse(DateTime.Now.ToString("yyyyMMdd"));
+                DateTime tokenDate = DateTime.ParseExact(headToken.Substring(0, 8), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
                 string key = "";
                 string sourceKey = "";
-                if (currdate >= (dte - 1))
+                if (tokenDate >= DateTime.Today.AddDays(-1) && tokenDate <= DateTime.Today)
                 {
                     sourceKey = headToken.Substring(8, headToken.Length - 8);
                     key = GenYFKey(currdate, sn);
