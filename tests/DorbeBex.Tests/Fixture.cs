@@ -84,9 +84,9 @@ namespace DorbeBex.Tests
         public static string NewSn() => "SN" + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpperInvariant();
 
         /// <summary>Registers a terminal where the mode's terminal list reads it; modes 2 and 3 keep its records in database db.</summary>
-        public static string Register(string mode, string devTypeUse = "0", int inout = 1, int inSchool = 0, string db = "C1", string area = "7")
+        public static string Register(string mode, string devTypeUse = "0", int inout = 1, int inSchool = 0, string db = "C1", string area = "7", string sn = null)
         {
-            string sn = NewSn();
+            sn = sn ?? NewSn();
             if (mode == "2" || mode == "3")
             {
                 Db.Exec("INSERT INTO vv_machines ([db_name], machine_sn, Area, AreaName, devType, devTypeUse, inout, InSchool, MachineAlias, Deleted) "

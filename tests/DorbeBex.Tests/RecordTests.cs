@@ -92,6 +92,27 @@ namespace DorbeBex.Tests
             DataRow employee = Db.Rows("SELECT inout, lasttime FROM [C1].dbo.EmpInfo WHERE EmpID=@p0", empId).Rows[0];
             Assert.Equal(1, employee["inout"]);
             Assert.Equal(time, employee["lasttime"]);
+
+            // A record sent days later counts for the day of its scan.
+            DateTime earlier = time.AddDays(-2);
+            Send(sn, "3001", earlier);
+            Assert.Equal(int.Parse(earlier.ToString("yyyyMMdd")), Db.Scalar("SELECT everyday FROM [C1].dbo.KqJLLS_temp WHERE machine_sn=@p0 AND CheckTime=@p1", sn, earlier));
+        }
+
+        [Fact]
+        public void ASerialWithAQuoteIsStoredInEveryMode()
+        {
+            foreach (string mode in new[] { "1", "3", "4" })
+            {
+                string sn = ServiceFixture.Register(mode, devTypeUse: mode == "3" ? "3,1,5" : "0", area: "12", sn: ServiceFixture.NewSn() + "'Q");
+                Send(sn, "6001", Time());
+                string db = mode == "3" ? "[C1].dbo." : "";
+                foreach (string table in mode == "3" ? new[] { "MeetingAttenJL", "wmMjjl", "KqJLLS_temp" } : new[] { "KqJLLS_temp" })
+                {
+                    string column = table == "wmMjjl" ? "DevSN" : "machine_sn";
+                    Assert.Equal(1, Convert.ToInt32(Db.Scalar($"SELECT count(*) FROM {db}{table} WHERE {column}=@p0", sn)));
+                }
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using Mina.Core.Session;
 using Mina.Filter.Codec;
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using DBUtility;
 using DorbeBex.Model;
 
@@ -287,38 +288,33 @@ namespace DorbeBex.BLL
                                     }
 
                                     //最后写原始考勤记录，防止上面的语句异常 
-                                    sql = @"IF NOT EXISTS(SELECT 8 FROM KqJLLS1Days WHERE BadgeNumber='{0}' AND CheckTime='{1}' AND AreaID={3})
+                                    sql = @"IF NOT EXISTS(SELECT 8 FROM KqJLLS1Days WHERE BadgeNumber=@BadgeNumber AND CheckTime=@CheckTime AND AreaID=@AreaID)
                                      begin
                                     insert into [KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,cardid,door,inout,DeptID,Sensorid)
-                                    values ('{0}','{1}',0,4,{2},{3},'{4}','{5}','{6}',{7},{3},'{8}')
+                                    values (@BadgeNumber,@CheckTime,0,4,@MachineID,@AreaID,@machine_sn,@cardid,@door,@inout,@AreaID,@Sensorid)
                                     end";
                                     // The duplicate check reads KqJLLS1Days, but the insert goes
                                     // to KqJLLS_temp. A resent scan is only blocked once it shows
                                     // up in KqJLLS1Days. Area fills both AreaID and DeptID.
-                                    sql_1 = string.Format(
-                                        sql,
-                                        SqlStr(model.user_id),
-                                        model.recog_time,
-                                        mac.ID,
-                                        mac.Area,
-                                        mac.machine_sn,
-                                        "",
-                                        "0",
-                                        mac.inout,
-                                        mac.devTypeUse
-                                    );
                                     // This runs even when the photo or temperature write was
                                     // skipped, so the raw record is not lost.
-                                    DBUtility.DbHelperSQL.ExecuteSql(sql_1);
+                                    DBUtility.DbHelperSQL.ExecuteSql(sql,
+                                        new SqlParameter("@BadgeNumber", model.user_id),
+                                        new SqlParameter("@CheckTime", dtRe),
+                                        new SqlParameter("@MachineID", mac.ID),
+                                        new SqlParameter("@AreaID", mac.Area),
+                                        new SqlParameter("@machine_sn", mac.machine_sn),
+                                        new SqlParameter("@cardid", ""),
+                                        new SqlParameter("@door", "0"),
+                                        new SqlParameter("@inout", mac.inout),
+                                        new SqlParameter("@Sensorid", mac.devTypeUse));
                                     break;
                                 case "3":
                                     // In mode "3" the employee ID always comes from GetEmpID and
                                     // overrides any EmpID the caller passed.
                                     EmpInfo.GetDBEmpList(mac);
                                     _Eid = EmpInfo.GetEmpID(mac, model.user_id);
-                                    // This checks for null, not empty, so an empty photoes still
-                                    // tries to save an image.
-                                    if (model.photoes !=null)
+                                    if (!string.IsNullOrEmpty(model.photoes))
                                     {
                                         sql = "INSERT INTO [" + mac.DBName + "].dbo.[kqphotoes_temp]([badgenumber] ,[checktime] ,[photopath],[photoname],[machine_sn],[flag],[webip],temperature)  \r\n                                            VALUES('{0}','{1}' ,'{2}','{3}','{4}',0,'127.0.0.1',{5})";
                                         serverPath = HRServerPhotoPath.TrimEnd('\\') + "\\" + mac.CustomCode + "\\" + dtRe.ToString("yyyyMMdd");
@@ -340,6 +336,12 @@ namespace DorbeBex.BLL
                                             );
                                             //写考勤记录图片
                                             DBUtility.DbHelperSQL.ExecuteSql(sql);
+                                        }
+                                        else
+                                        {
+                                            // No photo file was made, so the raw record names none.
+                                            serverPath = "";
+                                            CurrentfileName = "";
                                         }
                                     }
 
@@ -371,36 +373,30 @@ namespace DorbeBex.BLL
                                                 break;
                                             //集会记录
                                             case "3":
-                                                sql_1 = "insert into  [" + mac.DBName + "].dbo.MeetingAttenJL (badgenumber,checktime,checktype,machine_sn,MachineID,AreaID,flag,inout,EmpID)  VALUES('{0}','{1}',4,'{2}','{3}','{4}',0,{5},{6})";
-                                                sql_1 = string.Format(
-                                                    sql_1,
-                                                    SqlStr(model.user_id),
-                                                    model.recog_time,
-                                                    mac.machine_sn,
-                                                    mac.ID,
-                                                    mac.Area,
-                                                    mac.inout,
-                                                    _Eid
-                                                    );
-                                                DBUtility.DbHelperSQL.ExecuteSql(sql_1);
+                                                sql_1 = "insert into  [" + mac.DBName + "].dbo.MeetingAttenJL (badgenumber,checktime,checktype,machine_sn,MachineID,AreaID,flag,inout,EmpID)  VALUES(@badgenumber,@checktime,4,@machine_sn,@MachineID,@AreaID,0,@inout,@EmpID)";
+                                                DBUtility.DbHelperSQL.ExecuteSql(sql_1,
+                                                    new SqlParameter("@badgenumber", model.user_id),
+                                                    new SqlParameter("@checktime", dtRe),
+                                                    new SqlParameter("@machine_sn", mac.machine_sn),
+                                                    new SqlParameter("@MachineID", mac.ID),
+                                                    new SqlParameter("@AreaID", mac.Area),
+                                                    new SqlParameter("@inout", mac.inout),
+                                                    new SqlParameter("@EmpID", _Eid));
                                                 break;
                                             //体温记录（体温他与原始记录是一个表，做了合并处理）
                                             case "5":
                                                 //原始记录                            
                                                 if (!addKqLog)
                                                 {
-                                                    sql = "insert into [" + mac.DBName + "].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,flag,everyday,temperature)\r\n                                values ('{0}','{1}',0,4,{2},{3},'{4}',0,{5},{6})";
-                                                    sql_1 = string.Format(
-                                                        sql,
-                                                        SqlStr(model.user_id),
-                                                        model.recog_time,
-                                                        mac.ID,
-                                                        mac.Area,
-                                                        mac.machine_sn,
-                                                        DateTime.Now.ToString("yyyyMMdd"),
-                                                        model.temperature
-                                                        );
-                                                    DBUtility.DbHelperSQL.ExecuteSql(sql_1);
+                                                    sql = "insert into [" + mac.DBName + "].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,flag,everyday,temperature)\r\n                                values (@BadgeNumber,@CheckTime,0,4,@MachineID,@AreaID,@machine_sn,0,@everyday,@temperature)";
+                                                    DBUtility.DbHelperSQL.ExecuteSql(sql,
+                                                        new SqlParameter("@BadgeNumber", model.user_id),
+                                                        new SqlParameter("@CheckTime", dtRe),
+                                                        new SqlParameter("@MachineID", mac.ID),
+                                                        new SqlParameter("@AreaID", mac.Area),
+                                                        new SqlParameter("@machine_sn", mac.machine_sn),
+                                                        new SqlParameter("@everyday", dtRe.ToString("yyyyMMdd")),
+                                                        new SqlParameter("@temperature", _temperature));
                                                     // Stops a later "0" entry in devTypeUse from writing
                                                     // this scan again.
                                                     addKqLog = true;
@@ -412,23 +408,20 @@ namespace DorbeBex.BLL
                                                 if (!addKqLog)
                                                 {
                                                     //记录原始表
-                                                    sql = "insert into [" + mac.DBName + "].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,flag,everyday,photopath,photoname,temperature)\r\n                                                    values ('{0}','{1}',0,4,{2},{3},'{4}',0,{5},'{6}','{7}',{8})";
-                                                    sql_1 = string.Format(
-                                                        sql,
-                                                        SqlStr(model.user_id),
-                                                        model.recog_time,
-                                                        mac.ID,
-                                                        mac.Area,
-                                                        mac.machine_sn,
-                                                        DateTime.Now.ToString("yyyyMMdd"),
-                                                        SqlStr(serverPath),
-                                                        SqlStr(CurrentfileName),
-                                                        model.temperature
-                                                        );
-                                                    // The full statement is logged before it runs, so a
+                                                    sql = "insert into [" + mac.DBName + "].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,flag,everyday,photopath,photoname,temperature)\r\n                                                    values (@BadgeNumber,@CheckTime,0,4,@MachineID,@AreaID,@machine_sn,0,@everyday,@photopath,@photoname,@temperature)";
+                                                    // The statement is logged before it runs, so a
                                                     // failed insert can be traced.
-                                                    LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), sql_1);
-                                                    DBUtility.DbHelperSQL.ExecuteSql(sql_1);
+                                                    LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), sql);
+                                                    DBUtility.DbHelperSQL.ExecuteSql(sql,
+                                                        new SqlParameter("@BadgeNumber", model.user_id),
+                                                        new SqlParameter("@CheckTime", dtRe),
+                                                        new SqlParameter("@MachineID", mac.ID),
+                                                        new SqlParameter("@AreaID", mac.Area),
+                                                        new SqlParameter("@machine_sn", mac.machine_sn),
+                                                        new SqlParameter("@everyday", dtRe.ToString("yyyyMMdd")),
+                                                        new SqlParameter("@photopath", serverPath),
+                                                        new SqlParameter("@photoname", CurrentfileName),
+                                                        new SqlParameter("@temperature", _temperature));
                                                     addKqLog = true;
                                                 }
                                                 //处理校园离开进入状态
@@ -444,17 +437,14 @@ namespace DorbeBex.BLL
                                             case "1":
                                                 //原始记录入库
                                                 //记录考勤原始记录表
-                                                sql_1 = "INSERT INTO [" + mac.DBName + "].dbo.wmMjjl(checktime,type,DevSN,badgenumber,FromTable,EmpID,InOut)VALUES ( '{0}',4,'{1}','{2}','{3}',{4},{5})";
-                                                sql_1 = string.Format(
-                                                    sql_1,
-                                                    model.recog_time,
-                                                    mac.machine_sn,
-                                                    SqlStr(model.user_id),
-                                                    "Machines",
-                                                    _Eid,
-                                                    mac.inout
-                                                    );
-                                                DBUtility.DbHelperSQL.ExecuteSql(sql_1);
+                                                sql_1 = "INSERT INTO [" + mac.DBName + "].dbo.wmMjjl(checktime,type,DevSN,badgenumber,FromTable,EmpID,InOut)VALUES ( @checktime,4,@DevSN,@badgenumber,@FromTable,@EmpID,@InOut)";
+                                                DBUtility.DbHelperSQL.ExecuteSql(sql_1,
+                                                    new SqlParameter("@checktime", dtRe),
+                                                    new SqlParameter("@DevSN", mac.machine_sn),
+                                                    new SqlParameter("@badgenumber", model.user_id),
+                                                    new SqlParameter("@FromTable", "Machines"),
+                                                    new SqlParameter("@EmpID", _Eid),
+                                                    new SqlParameter("@InOut", mac.inout));
                                                 if (mac.InSchool.Equals(1))
                                                 {
                                                     sql_1 = string.Format("UPDATE [" + mac.DBName + "].dbo.EmpInfo SET inout='{0}',lasttime='{1}' WHERE Kaoqinhao='{2}'  and lasttime<'{1}'", mac.inout, model.recog_time, SqlStr(model.user_id));
@@ -519,6 +509,12 @@ namespace DorbeBex.BLL
                                                 DBUtility.DbHelperSQL.ExecuteSql(sql_1);
                                             }
                                         }
+                                        else
+                                        {
+                                            // No photo file was made, so the raw record names none.
+                                            serverPath = "";
+                                            CurrentfileName = "";
+                                        }
                                     }
                                     // Runs when there is no photo or the image save failed, so a
                                     // visitor still gets a row with an empty photo path.
@@ -545,19 +541,16 @@ namespace DorbeBex.BLL
                                     else
                                     {
                                         //原始记录
-                                        sql = "insert into[" + mac.DBName + "].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,temperature, Photopath, Photoname)\r\n                                values ('{0}','{1}',0,4,{2},{3},'{4}',{5},'{6}','{7}')";
-                                        sql_1 = string.Format(
-                                            sql,
-                                            SqlStr(model.user_id),
-                                            model.recog_time,
-                                            mac.ID,
-                                            mac.Area,
-                                            mac.machine_sn,
-                                            model.temperature,
-                                            SqlStr(serverPath),
-                                            SqlStr(CurrentfileName)
-                                            );
-                                        DBUtility.DbHelperSQL.ExecuteSql(sql_1);
+                                        sql = "insert into[" + mac.DBName + "].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,temperature, Photopath, Photoname)\r\n                                values (@BadgeNumber,@CheckTime,0,4,@MachineID,@AreaID,@machine_sn,@temperature,@Photopath,@Photoname)";
+                                        DBUtility.DbHelperSQL.ExecuteSql(sql,
+                                            new SqlParameter("@BadgeNumber", model.user_id),
+                                            new SqlParameter("@CheckTime", dtRe),
+                                            new SqlParameter("@MachineID", mac.ID),
+                                            new SqlParameter("@AreaID", mac.Area),
+                                            new SqlParameter("@machine_sn", mac.machine_sn),
+                                            new SqlParameter("@temperature", _temperature),
+                                            new SqlParameter("@Photopath", serverPath),
+                                            new SqlParameter("@Photoname", CurrentfileName));
                                     }
                                     break;
                             }
