@@ -121,9 +121,9 @@ namespace DorbeBex
                 IntDevServe.RunEnd(IntDevServe.moCurr);
                 LogManage.WriteLog11("服务启动异常", "服务启动OnStart:" + ex.Message + ex.StackTrace);
 
-                if (ex.Message.IndexOf("通常每个套接字地址") >= 0)
+                if (ex.Message.IndexOf("通常每个套接字地址") >= 0 || (ex is SocketException && ((SocketException)ex).SocketErrorCode == SocketError.AddressAlreadyInUse))
                 {
-                    StopSelf();
+                    throw;//端口被占用：启动中的服务无法用StopSelf停止，抛出异常使启动失败
                 }
             }
 
@@ -249,6 +249,7 @@ namespace DorbeBex
             catch (Exception e)
             {
                 LogManage.WriteLog("数据库连接失败", "数据库连接失败:" + e.Message);
+                throw;
             }
             return sqlcon;
         }
@@ -258,6 +259,7 @@ namespace DorbeBex
     {
         public static void processRecord(DorbeBex.Model.LTPCache mac, JObject JJo)
         {
+            System.Data.SqlClient.SqlConnection sqlcon = null;
             try
             {
                 string PARAM = JJo["PARAM"].ToString();
@@ -287,10 +289,10 @@ namespace DorbeBex
                     }
                     else if (TDM.DataFunction == "0")//versystem本地
                     {
-                        System.Data.SqlClient.SqlConnection sqlcon = TDM.getConnection();
+                        sqlcon = TDM.getConnection();
                         System.Data.SqlClient.SqlCommand sqlcom = sqlcon.CreateCommand();
 
-                        string macType = TableClass.Get_FieldValue(mac.DBName1, "machines", "purpose", "machine_sn='" + sn + "'");
+                        string macType = TableClass.Get_FieldValue(mac.DBName1, "machines", "purpose", "machine_sn=@sn", new System.Data.SqlClient.SqlParameter("@sn", sn));
                         string curmonth = time.Substring(2, 2) + time.Substring(5, 2);
                         string inout = "";
 
@@ -304,7 +306,7 @@ namespace DorbeBex
 
                         if (macType == "1" || macType == "4" || macType == "5")
                         {
-                            inout = TableClass.Get_FieldValue(mac.DBName1, "machines", "inout", "machine_sn='" + sn + "'");
+                            inout = TableClass.Get_FieldValue(mac.DBName1, "machines", "inout", "machine_sn=@sn", new System.Data.SqlClient.SqlParameter("@sn", sn));
 
                             strSql.Append(@"insert into wmmjjl (curmonth,badgenumber, checktime, type, DevSN, inout )");
                             strSql.Append("values(@curmonth,@id,@time,4,@sn,@inout)");
@@ -319,7 +321,7 @@ namespace DorbeBex
                         if (macType == "2" || macType == "4")
                         {
 
-                            inout = TableClass.Get_FieldValue(mac.DBName1, "machines", "inout", "machine_sn='" + sn + "'");
+                            inout = TableClass.Get_FieldValue(mac.DBName1, "machines", "inout", "machine_sn=@sn", new System.Data.SqlClient.SqlParameter("@sn", sn));
 
                             strSql.Append(@"insert into jcjl (curmonth,badgenumber, checktime, checktype, machine_sn, inout )");
                             strSql.Append("values(@curmonth,@id,@time,4,@sn,@inout)");
@@ -354,16 +356,21 @@ namespace DorbeBex
             {
                 LogManage.WriteLog("TCP异常", "processRecord: "+e.Message.ToString() + e.StackTrace);
             }
+            finally
+            {
+                if (sqlcon != null) sqlcon.Close();
+            }
         }
 
         public static string processGetRequest(DorbeBex.Model.LTPCache mac, ref int cmdID)
         {
+            System.Data.SqlClient.SqlConnection sqlcon = null;
             try
             {
                 string reply = "";
                 cmdID = 0;
                 int DealCount = 0;//处理次数
-                System.Data.SqlClient.SqlConnection sqlcon = TDM.getConnection();
+                sqlcon = TDM.getConnection();
                 System.Data.SqlClient.SqlCommand sqlcom = sqlcon.CreateCommand();
                 
 
@@ -619,12 +626,17 @@ namespace DorbeBex
                 LogManage.WriteLog("TCP异常", "processGetRequest: " + e.Message.ToString());
                 return "";
             }
+            finally
+            {
+                if (sqlcon != null) sqlcon.Close();
+            }
 
         }
 
 
         public static void processReturn(JObject JJo, DorbeBex.Model.LTPCache mac, string cmdID,string json )
         {
+            System.Data.SqlClient.SqlConnection sqlcon = null;
             try
             {
                 string PARAM = JJo["PARAM"].ToString();
@@ -714,7 +726,7 @@ namespace DorbeBex
                     reason = jo1["reason"].ToString();
                 }
 
-                System.Data.SqlClient.SqlConnection sqlcon = TDM.getConnection();
+                sqlcon = TDM.getConnection();
                 System.Data.SqlClient.SqlCommand sqlcom = sqlcon.CreateCommand();
 
                 if (TDM.DataFunction != "0")//mina
@@ -736,6 +748,10 @@ namespace DorbeBex
             catch (Exception e)
             {
                 LogManage.WriteLog("指令状态修改异常", "processReturn: " + e.Message.ToString(), mac.DBName);
+            }
+            finally
+            {
+                if (sqlcon != null) sqlcon.Close();
             }
 
         }

@@ -15,7 +15,7 @@ namespace DorbeBex
     {
         #region 取回记录集的一个字段值
 
-        public static string Get_FieldValue(string db_name, string tableName, string sFieldName, string sFilter)
+        public static string Get_FieldValue(string db_name, string tableName, string sFieldName, string sFilter, params System.Data.SqlClient.SqlParameter[] parameters)
         {
 
             System.Data.SqlClient.SqlConnection sqlConn = TDM.getConnection();
@@ -25,6 +25,7 @@ namespace DorbeBex
                 sqlCmd.CommandText = "select convert(nvarchar(2000)," + sFieldName + ")" +
                                     " as " + sFieldName +
                                     "  from " + db_name + tableName + " where " + sFilter;
+                sqlCmd.Parameters.AddRange(parameters);
                 System.Data.SqlClient.SqlDataReader objReader = sqlCmd.ExecuteReader();
                 if (objReader.Read() && objReader.HasRows)
                 {

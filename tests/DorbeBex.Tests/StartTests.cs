@@ -134,7 +134,8 @@ namespace DorbeBex.Tests
                 }
                 finally
                 {
-                    service.Kill();
+                    // OnStart rethrows the bind error, so the service may have ended already.
+                    try { service.Kill(); } catch (InvalidOperationException) { }
                     taken.Stop();
                 }
             }
