@@ -177,13 +177,14 @@ namespace DorbeBex
                                         CacheHelper.Add(ea.Session.Id.ToString(), Data);
                                         ea.Session.Write(res);
                                     }
-
-                                    CacheHelper.CacheComID.Remove(key);
-
                                 }
                                 catch (Exception ex2)
                                 {
                                     DorbeBex.BLL.LogManage.WriteLog("TCP异常", "Return: " + ex2.Message.ToString());
+                                }
+                                finally
+                                {
+                                    CacheHelper.CacheComID.Remove(key);
                                 }
                             }
 
@@ -195,7 +196,7 @@ namespace DorbeBex
                     //暂时不做加密处理，返回值为空页可以正常使用
                     ServerReturnParamTpm retParam = new ServerReturnParamTpm();
                     ServerReturnTpm st = new ServerReturnTpm(retParam, "AKE");
-                    ea.Session.Write(JsonHelper.ToJsonString(retParam));
+                    ea.Session.Write(JsonHelper.ToJsonString(st));
                 }
                 else
                 {
@@ -372,16 +373,16 @@ namespace DorbeBex
             UdpServer = new AsyncDatagramAcceptor();
             UdpServer.FilterChain.AddLast("codec", new ProtocolCodecFilter(new FaceReaderProtocolCodecFactory(false, null)));
             UdpServer.SessionConfig.ReuseAddress = true;
-            UdpServer.Bind(new IPEndPoint(IPAddress.Parse(ServerIP), ServerUDPPort));
-
-            //守护服务
-            Thread t = new Thread(new ParameterizedThreadStart(runmain));
-            t.Start();
             UdpServer.MessageReceived += (object s, IoSessionMessageEventArgs ea) =>
             {
                 //收到的UDP消息是字符串
                 this.MessageReceived_UdpEvent(0, ea);
             };
+            UdpServer.Bind(new IPEndPoint(IPAddress.Parse(ServerIP), ServerUDPPort));
+
+            //守护服务
+            Thread t = new Thread(new ParameterizedThreadStart(runmain));
+            t.Start();
 
 
         }

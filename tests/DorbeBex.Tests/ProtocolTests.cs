@@ -26,8 +26,9 @@ namespace DorbeBex.Tests
             using (Terminal terminal = new Terminal())
             {
                 JObject reply = terminal.Request(new { COMMAND = "AKE", PARAM = new { sn = "any" } });
-                Assert.Equal("success", (string)reply["result"]);
-                Assert.Equal("SetEmployee", (string)reply["command"]);
+                Assert.Equal("AKE", (string)reply["RETURN"]);
+                Assert.Equal("success", (string)reply["PARAM"]["result"]);
+                Assert.Equal("SetEmployee", (string)reply["PARAM"]["command"]);
             }
         }
 
@@ -77,6 +78,17 @@ namespace DorbeBex.Tests
 
             mac = cache.GetCache(ServiceFixture.Register("4", inout: 2, area: "15"));
             Assert.Equal(new[] { "DorbeBex", "15", "2" }, new[] { mac.DBName, mac.DeptID.ToString(), mac.inout.ToString() });
+
+            // Mode 0 has no terminal list: no terminal is known, and the look-up does not fail.
+            ServiceFixture.Mode("0");
+            try
+            {
+                Assert.Null(cache.GetCache(one));
+            }
+            finally
+            {
+                ServiceFixture.Mode("1");
+            }
         }
 
         [Fact]

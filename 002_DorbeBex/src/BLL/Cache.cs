@@ -102,7 +102,8 @@ namespace DorbeBex.BLL
                     break;
             }
 
-            DataTable dt = DbHelperSQL.Query(sql).Tables[0];
+            // A mode with no terminal list (such as "0") runs no query and stores an empty list.
+            DataTable dt = sql == "" ? new DataTable() : DbHelperSQL.Query(sql).Tables[0];
             DataRow dr = null;
             DataRow[] drArry = null;
             if (dt.Rows.Count > 0)
