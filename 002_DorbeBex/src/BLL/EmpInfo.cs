@@ -32,7 +32,8 @@ namespace DorbeBex.BLL
         public static Dictionary<string, DateTime> dicUpdateTime = new Dictionary<string, DateTime>();
 
         /// <summary>
-        ///  每一个公司的考勤号与人员的映射关系
+        ///  每一个公司的考勤号与人员的映射关系. A load fills a copy and puts it in place under a lock
+        ///  on this dictionary, so GetEmpID never reads a map that is being changed.
         /// </summary>
         public static Dictionary<string, Dictionary<string, int>> dicEmpList = new Dictionary<string, Dictionary<string, int>>();
 
@@ -48,16 +49,19 @@ namespace DorbeBex.BLL
             {
                 // Returns -1 when the company has not been loaded yet or the attendance number is
                 // unknown. Callers cannot tell these two cases apart.
-                if (dicEmpList.ContainsKey(_mac.DBName))
+                lock (dicEmpList)
                 {
-                    Dictionary<string, int> dicSingle = dicEmpList[_mac.DBName];
-                    if (dicSingle.ContainsKey(Kaoqinhao))
-                        return dicSingle[Kaoqinhao];
+                    if (dicEmpList.ContainsKey(_mac.DBName))
+                    {
+                        Dictionary<string, int> dicSingle = dicEmpList[_mac.DBName];
+                        if (dicSingle.ContainsKey(Kaoqinhao))
+                            return dicSingle[Kaoqinhao];
+                        else
+                            return -1;
+                    }
                     else
-                        return -1;
+                    { return -1; }
                 }
-                else
-                { return -1; }
             }
             catch (Exception ex)
             {
@@ -145,7 +149,7 @@ namespace DorbeBex.BLL
                                     Dictionary<string, int> dicSingle = new Dictionary<string, int>();
                                     Dictionary<int, string> dicSingleEmp = new Dictionary<int, string>();
                                     if (dicEmpList.ContainsKey(_mac.DBName))
-                                        dicSingle = dicEmpList[_mac.DBName];
+                                        dicSingle = new Dictionary<string, int>(dicEmpList[_mac.DBName]);
 
                                     if (dicEmpListEmpID.ContainsKey(_mac.DBName))
                                         dicSingleEmp = dicEmpListEmpID[_mac.DBName];
@@ -161,9 +165,9 @@ namespace DorbeBex.BLL
 
                                         // When an employee's attendance number changes, the old
                                         // key is dropped before the new one is added, so the two
-                                        // maps keep pointing at each other. An empty old value
-                                        // only removes an empty key.
-                                        if (kaoqinhao != Kaoqinhao_old)
+                                        // maps keep pointing at each other. The old key is only
+                                        // dropped while it still maps to this employee.
+                                        if (kaoqinhao != Kaoqinhao_old && dicSingle.ContainsKey(Kaoqinhao_old) && dicSingle[Kaoqinhao_old] == empId)
                                         {
                                             dicSingle.Remove(Kaoqinhao_old);
                                         }
@@ -182,10 +186,13 @@ namespace DorbeBex.BLL
                                         { dicSingleEmp.Add(empId, kaoqinhao); }
                                     }
 
-                                    if (dicEmpList.ContainsKey(_mac.DBName))
-                                    { dicEmpList[_mac.DBName] = dicSingle; }
-                                    else
-                                    { dicEmpList.Add(_mac.DBName, dicSingle); }
+                                    lock (dicEmpList)
+                                    {
+                                        if (dicEmpList.ContainsKey(_mac.DBName))
+                                        { dicEmpList[_mac.DBName] = dicSingle; }
+                                        else
+                                        { dicEmpList.Add(_mac.DBName, dicSingle); }
+                                    }
 
                                     if (dicEmpListEmpID.ContainsKey(_mac.DBName))
                                     { dicEmpListEmpID[_mac.DBName] = dicSingleEmp; }

@@ -70,7 +70,10 @@ namespace DorbeBex.BLL
             // dbName stays "".
             try
             {
-                listLog.Add(new LogMsg(title, strMsg));
+                lock (LockObject)
+                {
+                    listLog.Add(new LogMsg(title, strMsg));
+                }
             }
             catch (Exception e)
             {
@@ -90,7 +93,10 @@ namespace DorbeBex.BLL
             // flush even when DataFunction is "0".
             try
             {
-                listLog.Add(new LogMsg(title, strMsg, _dbName));
+                lock (LockObject)
+                {
+                    listLog.Add(new LogMsg(title, strMsg, _dbName));
+                }
             }
             catch (Exception e)
             {
@@ -102,21 +108,26 @@ namespace DorbeBex.BLL
         public static void WriteLog()
         {
             string path = AppDomain.CurrentDomain.BaseDirectory;//获取当前目录
-            // Only the entries present now are flushed; anything queued during the loop waits for
-            // the next tick.
-            int count = listLog.Count;
+            // Only the entries present now are flushed, oldest first; anything queued during the
+            // loop waits for the next tick.
+            List<LogMsg> logs;
+            lock (LockObject)
+            {
+                logs = listLog.GetRange(0, listLog.Count);
+            }
+            int count = logs.Count;
             string title = "";
             string strMsg = "";
             string dbName = "";
             //只执行到list中原有的数量
-            for (int i = count - 1; i >= 0; i--)
+            for (int i = 0; i < count; i++)
             {
                 try
                 {
                     System.DateTime currentTime = System.DateTime.Now;
-                    title = listLog[i].Title;
-                    strMsg = listLog[i].Content;
-                    dbName = listLog[i].dbName;
+                    title = logs[i].Title;
+                    strMsg = logs[i].Content;
+                    dbName = logs[i].dbName;
                     // Entries go to the database unless DataFunction is "0" and the entry has no
                     // dbName; only that case goes to the daily file.
                     if (TDM.DataFunction != "0" || dbName != "")
@@ -158,7 +169,10 @@ namespace DorbeBex.BLL
                 finally
                 {
                     // Runs even when writing failed, so a failing entry is dropped, not retried.
-                    listLog.Remove(listLog[i]);
+                    lock (LockObject)
+                    {
+                        listLog.Remove(logs[i]);
+                    }
                 }
             }
         }

@@ -1,8 +1,8 @@
 namespace DorbeBex.BLL
 {
     /// <summary>
-    /// Shared lock object and busy flag pairs. Only KqJLDealAddLoack is used by the shown code, in
-    /// AddDBTime.
+    /// Shared lock object and busy flag pairs. LogManageLoack guards the log flush, and
+    /// KqJLDealAddLoack guards dicDB in AddDBTime and timer_Elapsed.
     /// </summary>
     public static class LogManageLoack
     {

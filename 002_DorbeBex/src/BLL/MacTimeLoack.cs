@@ -1,7 +1,7 @@
 namespace DorbeBex.BLL
 {
     /// <summary>
-    /// A shared lock object and busy flag. This file gives no user of it.
+    /// A shared lock object and busy flag. TimerLineMachines takes the lock around dicMac.
     /// </summary>
     public static class MacTimeLoack
     {

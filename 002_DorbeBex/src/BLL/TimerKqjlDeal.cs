@@ -79,7 +79,14 @@ namespace DorbeBex.BLL
             string sql_1 = "";
             string sql_2 = "";
             //记录执行超时的数据库名称
-            foreach (string db in dicDB.Keys)
+            // The names are copied under AddDBTime's lock, so a database added meanwhile waits for
+            // the next tick instead of breaking this one.
+            List<string> dbs;
+            lock (KqJLDealAddLoack.objLock)
+            {
+                dbs = new List<string>(dicDB.Keys);
+            }
+            foreach (string db in dbs)
             {
                 try
                 {
@@ -100,18 +107,22 @@ namespace DorbeBex.BLL
                         }
                         else
                         {
-                            // Mode "0" and other values run only the _YKT procedure. sql_2 may
-                            // still hold a statement from an earlier database in the same tick, or
-                            // be empty.
+                            // Mode "0" and other values run only the _YKT procedure.
                             sql_1 = " exec dbo.P_KqJLDeal_YKT";
+                            sql_2 = "";
                         }
                         //1、更新时间
                         dicDB[db].dte = DateTime.Now;
                         dicDB[db].update = false;
                         //2、执行处理记录
-                        RunProcedure(sql_1, db);
-                        RunProcedure(sql_2, db);
-                        if (TDM.DataFunction != "0")
+                        bool done = RunProcedure(sql_1, db);
+                        if (sql_2 != "") done = RunProcedure(sql_2, db) && done;
+                        if (!done)
+                        {
+                            // A failed procedure leaves the database due, so the next tick runs it again.
+                            dicDB[db].update = true;
+                        }
+                        else if (TDM.DataFunction != "0")
                         {
                             LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【DealKqJl】数据库{0}处理考勤记录到正式表成功", db));
                         }
@@ -124,17 +135,19 @@ namespace DorbeBex.BLL
             }   
         }
 
-        private static void RunProcedure(string ProcedureName,string db)
+        private static bool RunProcedure(string ProcedureName,string db)
         {
             try
             {
                 // This is run as plain SQL text, so ProcedureName must be a full "exec ..."
                 // statement.
                 DbHelperSQL.ExecuteSql(ProcedureName);
+                return true;
             }
             catch (Exception ex)
             {
                 LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("执行【{0}】数据库{1}处理考勤记录到正式表异常，异常信息如下：{2}", ProcedureName,db, ex.Message + ex.StackTrace));
+                return false;
             }
         }
     }

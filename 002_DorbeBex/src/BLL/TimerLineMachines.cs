@@ -35,33 +35,34 @@ namespace DorbeBex.BLL
             try
             {
                 DateTime dte = dtCon;
-                if (dicMac.ContainsKey(_mac.machine_sn))
+                lock (MacTimeLoack.objLock)
                 {
-                    MacTimeInfo info = dicMac[_mac.machine_sn];
-                    // dte stays at the last write time, not the last contact. The flag turns on
-                    // once more than min minutes have passed since the last write. Contacts inside
-                    // the window turn it off again, even when a write is still pending.
-                    if (info.dte.AddMinutes(min) < dte)
+                    if (dicMac.ContainsKey(_mac.machine_sn))
                     {
-                        dicMac[_mac.machine_sn].update = true;
-                        dicMac[_mac.machine_sn].mac = _mac;
+                        MacTimeInfo info = dicMac[_mac.machine_sn];
+                        // dte stays at the last write time, not the last contact. The flag turns on
+                        // once more than min minutes have passed since the last write. Contacts inside
+                        // the window turn it off again, even when a write is still pending.
+                        if (info.dte.AddMinutes(min) < dte)
+                        {
+                            dicMac[_mac.machine_sn].update = true;
+                            dicMac[_mac.machine_sn].mac = _mac;
+                        }
+                        else
+                        {
+                            dicMac[_mac.machine_sn].update = false;
+                        }
                     }
                     else
                     {
-                        dicMac[_mac.machine_sn].update = false;
+                        // The first contact from a terminal is always flagged, so the next tick writes
+                        // CNTTimes.
+                        dicMac.Add(_mac.machine_sn, new MacTimeInfo(_mac, dte, true));
                     }
-                }
-                else
-                {
-                    // The first contact from a terminal is always flagged, so the next tick writes
-                    // CNTTimes.
-                    dicMac.Add(_mac.machine_sn, new MacTimeInfo(_mac, dte, true));
                 }
             }
             catch (Exception)
             {
-                // dicMac has no lock. A failed access from two threads is only logged, and that
-                // contact is lost.
                 LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【MacTime】设备：{0}更新设备时间异常", _mac.machine_sn));
             }
         }
@@ -82,34 +83,37 @@ namespace DorbeBex.BLL
             string sql = "";
             int num = 0;
             //记录哪些设备超时，但是没返回信号，下次会继续执行操作。                
-            foreach (string _sn in dicMac.Keys)
+            lock (MacTimeLoack.objLock)
             {
-                try
+                foreach (string _sn in dicMac.Keys)
                 {
-                    MacTimeInfo mt = dicMac[_sn];
-                    if (mt.update)
+                    try
                     {
-                        // Only rows that are not deleted are updated. machine_sn has quotes
-                        // escaped, but DBName is only put in brackets.
-                        sql = string.Format("UPDATE [{0}].dbo.Machines SET CNTTimes=GETDATE() WHERE machine_sn='{1}' AND Deleted=0", mt.mac.DBName, mt.mac.machine_sn.Replace("'", "''"));
-                        DbHelperSQL.ExecuteSql(sql);
-                        // Resets the flag and the window start only after the update worked. On an
-                        // exception the entry stays flagged and is tried again next tick.
-                        dicMac[_sn].update = false;
-                        dicMac[_sn].dte = DateTime.Now;
-                        // Writes only one log line per tick, outside mode "0".
-                        if (TDM.DataFunction != "0" && num == 0)
+                        MacTimeInfo mt = dicMac[_sn];
+                        if (mt.update)
                         {
-                            LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【UpdateConTime】设备时间更新", mt.mac.DBName));
+                            // Only rows that are not deleted are updated. machine_sn has quotes
+                            // escaped, but DBName is only put in brackets.
+                            sql = string.Format("UPDATE [{0}].dbo.Machines SET CNTTimes=GETDATE() WHERE machine_sn='{1}' AND Deleted=0", mt.mac.DBName, mt.mac.machine_sn.Replace("'", "''"));
+                            DbHelperSQL.ExecuteSql(sql);
+                            // Resets the flag and the window start only after the update worked. On an
+                            // exception the entry stays flagged and is tried again next tick.
+                            dicMac[_sn].update = false;
+                            dicMac[_sn].dte = DateTime.Now;
+                            // Writes only one log line per tick, outside mode "0".
+                            if (TDM.DataFunction != "0" && num == 0)
+                            {
+                                LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【UpdateConTime】设备时间更新", mt.mac.DBName));
+                            }
+                            num++;
                         }
-                        num++;
                     }
-                }
-                catch (Exception ex1)
-                {
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【UpdateConTime】设备：{0}更新设备时间异常，异常信息如下：{1}",_sn, ex1.Message + ex1.StackTrace));
-                }
-            }                
+                    catch (Exception ex1)
+                    {
+                        LogManage.WriteLog(Model.AccessLog.AllLogType.人脸识别HW.ToString(), string.Format("【UpdateConTime】设备：{0}更新设备时间异常，异常信息如下：{1}",_sn, ex1.Message + ex1.StackTrace));
+                    }
+                }                
+            }
         }
     }
 }
