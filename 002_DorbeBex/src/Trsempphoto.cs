@@ -50,6 +50,7 @@ namespace DorbeBex
                             using (System.IO.MemoryStream msnew = new System.IO.MemoryStream())
                             {
                                 img.Save(msnew, System.Drawing.Imaging.ImageFormat.Jpeg);//保存在内存中.避免生成图片文件
+                                img.Dispose();
                                 msnew.Flush();
 
                                 byte[] bytes = msnew.ToArray();
@@ -123,6 +124,7 @@ namespace DorbeBex
                             using (System.IO.MemoryStream msnew = new System.IO.MemoryStream())
                             {
                                 img.Save(msnew, System.Drawing.Imaging.ImageFormat.Jpeg);//保存在内存中.避免生成图片文件
+                                img.Dispose();
                                 msnew.Flush();
 
                                 byte[] bytes = msnew.ToArray();

@@ -185,7 +185,9 @@ namespace DBUtilityHW
                             ms.Close();
                             ms.Dispose();
                             base64 = Convert.ToBase64String(byteArr);
-                            Base64StringToImage(base64, physicalPath, pathTemp);
+                            System.Drawing.Bitmap saved = Base64StringToImage(base64, physicalPath, pathTemp);
+                            if (saved != null) saved.Dispose();
+                            image1.Dispose();
 
                         }
                     }
@@ -414,15 +416,14 @@ namespace DBUtilityHW
 
         public static byte[] GetPictureData(string imagepath)
         {
-            FileStream fs = new FileStream(imagepath, FileMode.Open);
+            using (FileStream fs = new FileStream(imagepath, FileMode.Open, FileAccess.Read))
+            {
+                byte[] byData = new byte[fs.Length];
 
-            byte[] byData = new byte[fs.Length];
+                fs.Read(byData, 0, byData.Length);
 
-            fs.Read(byData, 0, byData.Length);
-
-            fs.Close();
-
-            return byData;
+                return byData;
+            }
         }
 
         public static byte[] PhotoImageInsert(System.Drawing.Image imgPhoto)
@@ -453,6 +454,7 @@ namespace DBUtilityHW
                 // 创建流对象
                 System.IO.MemoryStream objMemStream = new System.IO.MemoryStream();
                 bmp.Save(objMemStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                bmp.Dispose();
 
                 // 获得二进制数组
                 byte[] bt = new byte[objMemStream.Length];
@@ -766,6 +768,7 @@ namespace DBUtilityHW
             System.Drawing.RectangleF rectFinish = new System.Drawing.RectangleF(rectX - w, rectY - h, w, h);
             System.Drawing.Bitmap b = ChangeOpacity(watermark, opacity);
             gFinish.DrawImage(b, rectFinish);
+            b.Dispose();
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             switch (externName)
             {
@@ -813,6 +816,7 @@ namespace DBUtilityHW
             System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(srcImage.Width, srcImage.Height);
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp);
             g.DrawImage(srcImage, new System.Drawing.Rectangle(0, 0, srcImage.Width, srcImage.Height), 0, 0, srcImage.Width, srcImage.Height, System.Drawing.GraphicsUnit.Pixel, attributes);
+            g.Dispose();
             return bmp;
         }
 
