@@ -75,15 +75,15 @@ namespace DorbeBex.BLL
         {
             StringBuilder strSql = new StringBuilder();
             
-            if(dbName=="")
+            if(string.IsNullOrEmpty(dbName))
             {
                 strSql.Append("INSERT INTO SysLog(");
             }
             else
             {
                 // When a database name is given, the table name is qualified with it and any ] in
-                // the name is doubled so it stays inside the bracketed identifier. An empty name
-                // writes to the connection's current database.
+                // the name is doubled so it stays inside the bracketed identifier. An empty or null
+                // name writes to the connection's current database.
                 strSql.AppendFormat("INSERT INTO [{0}].dbo.SysLog(", (dbName ?? "").Replace("]", "]]"));
             }
             strSql.Append("Category,UserID,UserName,ClientIP,ClientName,Level,LogDate,Message,LogType");

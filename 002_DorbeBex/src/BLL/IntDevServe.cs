@@ -79,9 +79,8 @@ namespace DorbeBex.BLL
             strSql.Append(" ServeStatu = @ServeStatu , ");
             strSql.Append(" StartTime = @StartTime , ");
             strSql.Append(" EndTime = @EndTime , ");
-            // SpanTime is not written here, so a change made to it on the model is never saved by
-            // this method.
-            strSql.Append(" IsEnable = @IsEnable  ");
+            strSql.Append(" IsEnable = @IsEnable , ");
+            strSql.Append(" SpanTime = @SpanTime  ");
             strSql.Append(" where ID=@ID ");
             SqlParameter[] parameters = {
 					new SqlParameter("@ID", SqlDbType.Int,4){Value = model.ID},
@@ -91,7 +90,8 @@ namespace DorbeBex.BLL
 					new SqlParameter("@ServeStatu", SqlDbType.NVarChar,100){Value = model.ServeStatu},
 					new SqlParameter("@StartTime", SqlDbType.DateTime){Value = model.StartTime},
 					new SqlParameter("@EndTime", SqlDbType.DateTime){Value = model.EndTime},
-					new SqlParameter("@IsEnable", SqlDbType.Bit,1){Value = model.IsEnable}};
+					new SqlParameter("@IsEnable", SqlDbType.Bit,1){Value = model.IsEnable},
+					new SqlParameter("@SpanTime", SqlDbType.Int,4){Value = model.SpanTime}};
             int rows = DbHelperSQL.ExecuteSql(strSql.ToString(), parameters);
             if (rows > 0)
             {
