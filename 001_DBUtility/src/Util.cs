@@ -144,11 +144,12 @@ namespace DBUtility
         /// <returns></returns>  
         public static byte[] GetPictureData(string imagepath)
         {
-            FileStream fs = new FileStream(imagepath, FileMode.Open);
-            byte[] byData = new byte[fs.Length];
-            fs.Read(byData, 0, byData.Length);
-            fs.Close();
-            return byData;
+            using (FileStream fs = new FileStream(imagepath, FileMode.Open, FileAccess.Read))
+            {
+                byte[] byData = new byte[fs.Length];
+                fs.Read(byData, 0, byData.Length);
+                return byData;
+            }
         }
 
         /// <summary>  
@@ -177,6 +178,7 @@ namespace DBUtility
                 System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(imagefile);
                 System.IO.MemoryStream ms = new MemoryStream();
                 bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                bmp.Dispose();
                 byte[] arr = new byte[ms.Length];
 
                 //图片转Base64  
@@ -205,6 +207,7 @@ namespace DBUtility
                     Bitmap bmp = new System.Drawing.Bitmap(path);
                     MemoryStream ms = new MemoryStream();
                     bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    bmp.Dispose();
                     byte[] arr = new byte[ms.Length];
 
                     //图片转Base64  
@@ -278,7 +281,8 @@ namespace DBUtility
 
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(buffer);
                 Image thumbnailImage = Image.FromStream(ms);
-                thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Png);
+                thumbnailImage.Dispose();
 
 
                 imgPath = string.Format("Resources/RsEmpPhoto/{0}/Face/" + SN + "/{1}.png", CompanyCode.ToString(), fileName);
@@ -312,7 +316,8 @@ namespace DBUtility
 
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(buffer);
                 Image thumbnailImage = Image.FromStream(ms);
-                thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Png);
+                thumbnailImage.Dispose();
 
 
                 imgPath = string.Format("Resources/RsEmpPhoto/" + CompayCode + "/Record/" + SN + "/{0}/{1}.png", dateline, fileName);
@@ -346,7 +351,8 @@ namespace DBUtility
 
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(buffer);
                 Image thumbnailImage = Image.FromStream(ms);
-                thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Png);
+                thumbnailImage.Dispose();
 
 
                 imgPath = string.Format("Resources/RsEmpPhoto/" + CompayCode + "/Blacklist/" + SN + "/{0}/{1}.png", dateline, fileName);
@@ -391,6 +397,7 @@ namespace DBUtility
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(buffer);
                 Image thumbnailImage = Image.FromStream(ms);
                 thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                thumbnailImage.Dispose();
 
 
                 string dbImgName = string.Format("Resources/RsEmpPhoto/ParkingPhoto/{0}/{1}.JPEG", DeptID.ToString(), fileName);
@@ -426,6 +433,7 @@ namespace DBUtility
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(buffer);
                 Image thumbnailImage = Image.FromStream(ms);
                 thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                thumbnailImage.Dispose();
 
                 imgPath =
                     string.Format("Resources/RsEmpPhoto/{0}.JPEG", fileName);
@@ -507,6 +515,7 @@ namespace DBUtility
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(buffer);
                 Image thumbnailImage = Image.FromStream(ms);
                 thumbnailImage.Save(imgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                thumbnailImage.Dispose();
                 imgPath = string.Format("Resources/RsEmpPhoto/{0}/{1}.JPEG", DeptID.ToString(), fileName);
             }
             catch (Exception)
