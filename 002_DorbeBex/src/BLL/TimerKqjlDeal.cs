@@ -112,6 +112,7 @@ namespace DorbeBex.BLL
                             sql_2 = "";
                         }
                         //1、更新时间
+                        DateTime lastRun = dicDB[db].dte;
                         dicDB[db].dte = DateTime.Now;
                         dicDB[db].update = false;
                         //2、执行处理记录
@@ -119,7 +120,9 @@ namespace DorbeBex.BLL
                         if (sql_2 != "") done = RunProcedure(sql_2, db) && done;
                         if (!done)
                         {
-                            // A failed procedure leaves the database due, so the next tick runs it again.
+                            // A failed procedure counts as no run: the last run's time comes back and the
+                            // database stays due for the next tick.
+                            dicDB[db].dte = lastRun;
                             dicDB[db].update = true;
                         }
                         else if (TDM.DataFunction != "0")
