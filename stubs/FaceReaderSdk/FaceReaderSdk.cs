@@ -1,5 +1,5 @@
 // Stand-in for the terminal maker's SDK (Com.FirstSolver.Splash, MinaFaceReaderCodec), which can't
-// be had here: only the members that 002_DorbeBex calls. Plain text framing, no encryption: the
+// be had here: only the members that DorbeBex calls. Plain text framing, no encryption: the
 // terminal's own encryption is not rebuilt.
 using System.Collections.Generic;
 using System.IO;

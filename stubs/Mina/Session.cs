@@ -1,5 +1,5 @@
 // Stand-in for the Mina.NET socket library (not served by the package registry here): only the
-// members that 002_DorbeBex calls, written from those callers. Sessions, their events and the
+// members that DorbeBex calls, written from those callers. Sessions, their events and the
 // buffer of received bytes.
 using System;
 using System.Collections.Generic;

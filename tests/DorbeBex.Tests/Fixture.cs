@@ -66,7 +66,7 @@ namespace DorbeBex.Tests
             string configuration = Path.GetFileName(Path.GetDirectoryName(Output.TrimEnd('/', '\\')));
             string dll = Path.Combine(Root, "stubs", "SqlServer", "bin", configuration, "net10.0", "SqlServerStandIn.dll");
             string data = Path.Combine(Path.GetTempPath(), "dorbebex-" + Guid.NewGuid().ToString("N"));
-            string arguments = $"\"{dll}\" --port {port} --data \"{data}\" --schema \"{Path.Combine(Root, "002_DorbeBex", "Schema.sql")}\" "
+            string arguments = $"\"{dll}\" --port {port} --data \"{data}\" --schema \"{Path.Combine(Root, "DorbeBex", "Schema.sql")}\" "
                 + string.Join(" ", databases.Select(d => "--db " + d));
             Process process = Process.Start(new ProcessStartInfo("dotnet", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
             string line = process.StandardOutput.ReadLine();

@@ -42,7 +42,7 @@ namespace DorbeBex.Tests
             {
                 File.Copy(Path.Combine(ServiceFixture.Output, file), Path.Combine(run, file));
             }
-            XDocument config = XDocument.Load(Path.Combine(ServiceFixture.Root, "002_DorbeBex", "App.config"));
+            XDocument config = XDocument.Load(Path.Combine(ServiceFixture.Root, "DorbeBex", "App.config"));
             foreach (XElement setting in config.Descendants("add").Where(a => a.Attribute("key") != null))
             {
                 switch ((string)setting.Attribute("key"))
