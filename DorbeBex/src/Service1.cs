@@ -439,7 +439,7 @@ namespace DorbeBex
                 {
                     cmdID = sqldr.GetInt32(sqldr.GetOrdinal("id"));
 
-                    if (TDM.DataFunction != Convert.ToString(0))
+                    if (TDM.DataFunction != ((int)DataFunctionEnum.CS).ToString())
                     {
                         opercomm = sqldr.GetString(sqldr.GetOrdinal(fld1));
                     }
@@ -458,7 +458,7 @@ namespace DorbeBex
 
                         name = sqldr.GetString(sqldr.GetOrdinal(fld2));
 
-                        if (TDM.DataFunction != Convert.ToString(0))
+                        if (TDM.DataFunction != ((int)DataFunctionEnum.CS).ToString())
                         {
                             int empid = sqldr.GetInt32(sqldr.GetOrdinal(fld3));
                             useridtype = TableClass.Get_FieldValue(mydbname, "machineuser", "yzfs", "empid='" + empid + "'");
@@ -467,13 +467,13 @@ namespace DorbeBex
                         }
                         else
                         {
-                            if (TDM.DataFunction != Convert.ToString(0))
+                            if (TDM.DataFunction != ((int)DataFunctionEnum.CS).ToString())
                             {
                                 useridtype = TableClass.Get_FieldValue(mydbname, "empinfo", "yzfs", "kaoqinhao='" + kaoqinhao + "'");// 1. 人证比对, 4. 指纹鉴权, 5. 卡片鉴权
                                 icCard = TableClass.Get_FieldValue(mydbname, "empinfo", "cardnumber", "kaoqinhao='" + kaoqinhao + "'");
                                 faceData = Trsempphoto.Get_ByteData(mydbname, kaoqinhao);
                             }
-                            else if (TDM.DataFunction == Convert.ToString(0))//versystem本地
+                            else if (TDM.DataFunction == ((int)DataFunctionEnum.CS).ToString())//versystem本地
                             {
                                 user_table =sqldr.IsDBNull(sqldr.GetOrdinal("user_table"))?"": sqldr.GetString(sqldr.GetOrdinal("user_table"));
                                 if (user_table == "fkinfo")

@@ -257,7 +257,7 @@ namespace DorbeBex.BLL
             string sql;
             Exception ee;
             // Schema changes are skipped entirely when DataFunction is "0".
-            if (DataFunction != 0.ToString())
+            if (DataFunction != ((int)DataFunctionEnum.CS).ToString())
             {
                 if (!hasIniSqlDB.Contains(dbName))
                 {
@@ -317,7 +317,7 @@ namespace DorbeBex.BLL
                     }
                     #region//每天
                     // The following columns are added in every mode except "4".
-                    if (DataFunction != 4.ToString())
+                    if (DataFunction != ((int)DataFunctionEnum.GD).ToString())
                     {
                         try
                         {
