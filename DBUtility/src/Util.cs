@@ -202,7 +202,7 @@ namespace DBUtility
             {
                 try
                 {
-                    string AppPath = HttpContext.Current.Server.MapPath(HttpContext.Current.Request.ApplicationPath.ToString());
+                    string AppPath = HttpContext.Current.Server.MapPath(HttpContext.Current.Request.ApplicationPath);
                     string path = AppPath + Imagefile.Replace("/", "\\");
                     Bitmap bmp = new System.Drawing.Bitmap(path);
                     MemoryStream ms = new MemoryStream();
@@ -382,7 +382,6 @@ namespace DBUtility
             string imgPath = "";
             try
             {
-                DateTime time = DateTime.Now;
                 imgPath =
                     HttpContext.Current.Server.MapPath
                         ("~/Resources/RsEmpPhoto/ParkingPhoto/" + DeptID.ToString());
@@ -401,8 +400,7 @@ namespace DBUtility
 
 
                 string dbImgName = string.Format("Resources/RsEmpPhoto/ParkingPhoto/{0}/{1}.JPEG", DeptID.ToString(), fileName);
-                string path = imgPath;
-                imgPath = dbImgName + "*" + path;
+                imgPath = dbImgName + "*" + imgPath;
             }
             catch (Exception)
             {
@@ -420,7 +418,6 @@ namespace DBUtility
             string imgPath = "";
             try
             {
-                DateTime time = DateTime.Now;
                 imgPath = HttpContext.Current.Server.MapPath("~/Resources/RsEmpPhoto/");
                 if (!Directory.Exists(imgPath))
                 {
@@ -501,7 +498,6 @@ namespace DBUtility
             string imgPath = "";
             try
             {
-                DateTime time = DateTime.Now;
                 imgPath = HttpContext.Current.Server.MapPath("~/Resources/RsEmpPhoto/" + DeptID.ToString());
                 if (!Directory.Exists(imgPath))
                 {
@@ -535,7 +531,6 @@ namespace DBUtility
 
             try
             {
-                DateTime time = DateTime.Now;
                 string dbImgPath = HttpContext.Current.Server.MapPath("~/Resources/RsEmpPhoto/" + DeptID.ToString());
                 if (!Directory.Exists(dbImgPath))
                 {
@@ -575,7 +570,6 @@ namespace DBUtility
                     oldName = oldName.Substring(0, t);
                 }
 
-                DateTime time = DateTime.Now;
                 string AppPath = HttpContext.Current.Server.MapPath("~");
                 string dbImgPath = HttpContext.Current.Server.MapPath("~/Resources/RsEmpPhoto/" + DeptID.ToString());
                 if (!Directory.Exists(dbImgPath))
@@ -670,8 +664,7 @@ namespace DBUtility
                 str.Append(pkey + "=" + pvalue + "&");
             }
             string linkStr = str.ToString().Substring(0, str.ToString().Length - 1);
-            string Base64gin = linkStr;
-            return Base64gin;
+            return linkStr;
         }
 
 
@@ -713,7 +706,6 @@ namespace DBUtility
             public static List<T> ConvertToModel(DataTable dt)
             {
                 List<T> modelList = new List<T>();
-                Type t = typeof(T);
                 string tempName = "";
                 foreach (DataRow row in dt.Rows)
                 {

@@ -50,7 +50,6 @@ namespace DorbeBex
         private void button1_Click(object sender, EventArgs e)
         {
             string fileName=@"E:\项目资料\动态人脸识别\汉王\DorbeBex\DorbeBex\xsp.jpg";
-            string fileName2=string.Format(@"E:\项目资料\动态人脸识别\汉王\DorbeBex\DorbeBex\xsp{0}.jpg",DateTime.Now.ToString("yyyyMMddHHmmss"));
             byte[] ba = null;
             string byCode = DBUtilityHW.Util.GetBase64FromImage(fileName);
             string ReturnStr = "111111";
@@ -180,7 +179,7 @@ namespace DorbeBex
                                 }
                                 catch (Exception ex2)
                                 {
-                                    DorbeBex.BLL.LogManage.WriteLog("TCP异常", "Return: " + ex2.Message.ToString());
+                                    DorbeBex.BLL.LogManage.WriteLog("TCP异常", "Return: " + ex2.Message);
                                 }
                                 finally
                                 {
@@ -244,7 +243,7 @@ namespace DorbeBex
             }
             catch (Exception ex)
             {
-                DorbeBex.BLL.LogManage.WriteLog("TCP异常", sn + "-TCP-ReceiveMessage: " + ex.Message.ToString());
+                DorbeBex.BLL.LogManage.WriteLog("TCP异常", sn + "-TCP-ReceiveMessage: " + ex.Message);
             }
             finally
             {
@@ -260,12 +259,12 @@ namespace DorbeBex
         {
             try
             {
-                DorbeBex.BLL.LogManage.WriteLog("TCP异常", "TcpServer.ExceptionCaught: " + ea.Exception.Message.ToString());
+                DorbeBex.BLL.LogManage.WriteLog("TCP异常", "TcpServer.ExceptionCaught: " + ea.Exception.Message);
                 ea.Session.Close(true);//关闭干扰的链接
             }
             catch (Exception ex)
             {
-                DorbeBex.BLL.LogManage.WriteLog("TCP异常", "ExceptionCaught: " + ex.Message.ToString());
+                DorbeBex.BLL.LogManage.WriteLog("TCP异常", "ExceptionCaught: " + ex.Message);
             }
             finally
             {
@@ -327,7 +326,7 @@ namespace DorbeBex
             }
             catch (Exception ex)
             {
-                DorbeBex.BLL.LogManage.WriteLog("TCP异常", sn + "-UDP-ReceiveMessage: " + ex.Message.ToString());
+                DorbeBex.BLL.LogManage.WriteLog("TCP异常", sn + "-UDP-ReceiveMessage: " + ex.Message);
             }
         }
 

@@ -354,7 +354,7 @@ namespace DorbeBex
             }
             catch (Exception e)
             {
-                LogManage.WriteLog("TCP异常", "processRecord: "+e.Message.ToString() + e.StackTrace);
+                LogManage.WriteLog("TCP异常", "processRecord: "+e.Message + e.StackTrace);
             }
             finally
             {
@@ -413,11 +413,10 @@ namespace DorbeBex
 
 
 
-                System.Data.SqlClient.SqlCommand sqlcom1 = sqlcom;
-                sqlcom1.CommandText = @" select top 1  * from " + mydbname + tblName + " where machine_sn=@machine_sn and isnull(" + fld6 + ",0)=0 and isnull(start_date,getdate()-1)<=getdate() order by id";//适应N5000S
-                sqlcom1.Parameters.AddWithValue("@machine_sn", (object)mac.machine_sn ?? DBNull.Value);
+                sqlcom.CommandText = @" select top 1  * from " + mydbname + tblName + " where machine_sn=@machine_sn and isnull(" + fld6 + ",0)=0 and isnull(start_date,getdate()-1)<=getdate() order by id";//适应N5000S
+                sqlcom.Parameters.AddWithValue("@machine_sn", (object)mac.machine_sn ?? DBNull.Value);
 
-                System.Data.SqlClient.SqlDataReader sqldr = sqlcom1.ExecuteReader();
+                System.Data.SqlClient.SqlDataReader sqldr = sqlcom.ExecuteReader();
 
                 
                 string opercomm_update = "";
@@ -448,8 +447,6 @@ namespace DorbeBex
                         opercomm = System.Convert.ToString(sqldr.GetInt32(sqldr.GetOrdinal(fld1)));
                     }
 
-                    int mylongid = sqldr.GetInt32(sqldr.GetOrdinal("ID"));
-
                     DealCount = sqldr.IsDBNull(sqldr.GetOrdinal("deal_count")) ? 0 : sqldr.GetInt32(sqldr.GetOrdinal("deal_count"));
 
                     if (opercomm == "105")
@@ -463,7 +460,7 @@ namespace DorbeBex
                             int empid = sqldr.GetInt32(sqldr.GetOrdinal(fld3));
                             useridtype = TableClass.Get_FieldValue(mydbname, "machineuser", "yzfs", "empid='" + empid + "'");
                             icCard = TableClass.Get_FieldValue(mydbname, "machineuser", "EmpCard", "empid='" + empid + "'");
-                            faceData = Trsempphoto.Get_ByteData(mydbname, System.Convert.ToInt32(empid));
+                            faceData = Trsempphoto.Get_ByteData(mydbname, empid);
                         }
                         else
                         {
@@ -623,7 +620,7 @@ namespace DorbeBex
             }
             catch (Exception e)
             {
-                LogManage.WriteLog("TCP异常", "processGetRequest: " + e.Message.ToString());
+                LogManage.WriteLog("TCP异常", "processGetRequest: " + e.Message);
                 return "";
             }
             finally
@@ -747,7 +744,7 @@ namespace DorbeBex
             }
             catch (Exception e)
             {
-                LogManage.WriteLog("指令状态修改异常", "processReturn: " + e.Message.ToString(), mac.DBName);
+                LogManage.WriteLog("指令状态修改异常", "processReturn: " + e.Message, mac.DBName);
             }
             finally
             {

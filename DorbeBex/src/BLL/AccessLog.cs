@@ -84,7 +84,7 @@ namespace DorbeBex.BLL
                 // When a database name is given, the table name is qualified with it and any ] in
                 // the name is doubled so it stays inside the bracketed identifier. An empty or null
                 // name writes to the connection's current database.
-                strSql.AppendFormat("INSERT INTO [{0}].dbo.SysLog(", (dbName ?? "").Replace("]", "]]"));
+                strSql.AppendFormat("INSERT INTO [{0}].dbo.SysLog(", dbName.Replace("]", "]]"));
             }
             strSql.Append("Category,UserID,UserName,ClientIP,ClientName,Level,LogDate,Message,LogType");
             strSql.Append(") VALUES (");

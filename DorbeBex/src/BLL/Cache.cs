@@ -188,9 +188,7 @@ namespace DorbeBex.BLL
             // Returns the cached machine for a serial number. A miss causes a full rebuild and,
             // when DataFunction is not "0", registers the serial in Machines_sn.
             string sql = "";
-            List<LTPCache> listCache = new List<LTPCache>();
-            object obj = LTP.Common.DataCache.GetCache(Macdata);
-            listCache = (List<LTPCache>)obj;
+            List<LTPCache> listCache = (List<LTPCache>)LTP.Common.DataCache.GetCache(Macdata);
             if (listCache != null && listCache.Count > 0)
             {
                 // The match is ordinal and case-sensitive.
@@ -219,10 +217,8 @@ namespace DorbeBex.BLL
             }
             else
             {
-                List<LTPCache> lists = new List<LTPCache>();
                 Setcache();
-                object obj2 = LTP.Common.DataCache.GetCache(Macdata);
-                lists = (List<LTPCache>)obj2;
+                List<LTPCache> lists = (List<LTPCache>)LTP.Common.DataCache.GetCache(Macdata);
                 LTPCache model = lists.Where(c => c.machine_sn.Equals(sn)).FirstOrDefault();
                 if (model != null)
                 {

@@ -74,7 +74,6 @@ namespace DorbeBex.BLL
         /// </summary>
         public static void AddUpdateTime(LTPCache _mac, DateTime UpdateTime)
         {
-            DateTime curr = UpdateTime;
             if (dicUpdateTime.ContainsKey(_mac.DBName))
             {
                 if (dicUpdateTime[_mac.DBName] < UpdateTime)
@@ -130,7 +129,7 @@ namespace DorbeBex.BLL
                                     searchServerTime = dicUpdateTime[_mac.DBName];
 
                                 string commandText = string.Format(@"SELECT EmpId,Name,Kaoqinhao,CONVERT(VARCHAR(20),UpdateTime,120) AS UpdateTime FROM {1}dbo.EmpInfo WHERE EmpId>0 and UpdateTime>'{0}' order by UpdateTime ",
-                                                searchServerTime.ToString("yyyy-MM-dd HH:mm:ss:fff"), _mac.DBName.ToString() == "" ? "" : "[" + _mac.DBName.Replace("]", "]]") + "].");
+                                                searchServerTime.ToString("yyyy-MM-dd HH:mm:ss:fff"), _mac.DBName == "" ? "" : "[" + _mac.DBName.Replace("]", "]]") + "].");
 
                                 DataTable dt = DBUtility.DbHelperSQL.Query(commandText).Tables[0];
                                 if (dt.Rows.Count > 0)
@@ -240,7 +239,7 @@ namespace DorbeBex.BLL
             // so "12345" is compared as "0000012345". Only rows with Status=1 and FK=0, or with
             // FK=1, are considered.
             string strSql = string.Format(@"select EmpID, RIGHT('0000000'+cardnumber,10) AS cardnumber,Name,FK,Kaoqinhao ,Gonghao,Shenfenzheng
-            FROM {0}dbo.EmpInfo WHERE  (cardnumber=@cardnumber or RIGHT('0000000'+cardnumber,10)=@cardnumber)  AND ((Status=1 AND FK=0) OR (FK=1))  ", _mac.DBName.ToString() == "" ? "" : "[" + _mac.DBName.Replace("]", "]]") + "].");
+            FROM {0}dbo.EmpInfo WHERE  (cardnumber=@cardnumber or RIGHT('0000000'+cardnumber,10)=@cardnumber)  AND ((Status=1 AND FK=0) OR (FK=1))  ", _mac.DBName == "" ? "" : "[" + _mac.DBName.Replace("]", "]]") + "].");
             SqlParameter[] parameters = {
 					new SqlParameter("@cardnumber", SqlDbType.VarChar,200)};
             parameters[0].Value = cardnumber;
@@ -272,7 +271,7 @@ namespace DorbeBex.BLL
         public static void GetEmpByKaoqinhao(LTPCache _mac, string Kaoqinhao, ref string EmpID, ref string Gonghao, ref string Shenfenzheng, ref string Name, ref string FK)
         {
             string strSql = string.Format(@"select EmpID, RIGHT('0000000'+cardnumber,10) AS cardnumber,Name,FK,Kaoqinhao ,Gonghao,Shenfenzheng
-            FROM {0}dbo.EmpInfo WHERE  Kaoqinhao=@Kaoqinhao  AND ((Status=1 AND FK=0) OR (FK=1))  ", _mac.DBName.ToString() == "" ? "" : "[" + _mac.DBName.Replace("]", "]]") + "].");
+            FROM {0}dbo.EmpInfo WHERE  Kaoqinhao=@Kaoqinhao  AND ((Status=1 AND FK=0) OR (FK=1))  ", _mac.DBName == "" ? "" : "[" + _mac.DBName.Replace("]", "]]") + "].");
             SqlParameter[] parameters = {
 					new SqlParameter("@Kaoqinhao", SqlDbType.VarChar,32)};
             parameters[0].Value = Kaoqinhao;
@@ -290,7 +289,7 @@ namespace DorbeBex.BLL
         public static void GetEmpByShenfenzheng(LTPCache _mac, string Shenfenzheng, ref string EmpID, ref string Gonghao, ref string Kaoqinhao, ref string Name, ref string FK)
         {
             string strSql = string.Format(@"select EmpID, RIGHT('0000000'+cardnumber,10) AS cardnumber,Name,FK,Kaoqinhao ,Gonghao,Shenfenzheng
-            FROM {0}dbo.EmpInfo WHERE  Shenfenzheng=@Shenfenzheng  AND ((Status=1 AND FK=0) OR (FK=1))  ", _mac.DBName.ToString() == "" ? "" : "[" + _mac.DBName.Replace("]", "]]") + "].");
+            FROM {0}dbo.EmpInfo WHERE  Shenfenzheng=@Shenfenzheng  AND ((Status=1 AND FK=0) OR (FK=1))  ", _mac.DBName == "" ? "" : "[" + _mac.DBName.Replace("]", "]]") + "].");
             SqlParameter[] parameters = {
 					new SqlParameter("@Shenfenzheng", SqlDbType.VarChar,32)};
             parameters[0].Value = Shenfenzheng;

@@ -145,7 +145,6 @@ namespace DorbeBex.BLL
             parameters[0].Value = ID;
 
 
-            Model.IntDevServe model = new Model.IntDevServe();
             DataSet ds = DbHelperSQL.Query(strSql.ToString(), parameters);
             if (ds.Tables[0].Rows.Count > 0)
             {
@@ -167,7 +166,6 @@ namespace DorbeBex.BLL
 					new SqlParameter("@ServeName", SqlDbType.NVarChar,100){Value = ServeName}};
 
 
-            Model.IntDevServe model = new Model.IntDevServe();
             DataSet ds = DbHelperSQL.Query(strSql.ToString(), parameters);
             if (ds.Tables[0].Rows.Count > 0)
             {

@@ -96,8 +96,7 @@ namespace DorbeBex.BLL
                 {
                     serverPath = "";
                     CurrentfileName = "";
-                    AcceptLogsItem model = new AcceptLogsItem();
-                    model = list[i];
+                    AcceptLogsItem model = list[i];
                     // recog_time must parse, or DateTime.Parse throws and the remaining records in
                     // the list are not processed.
                     DateTime dtRe = DateTime.Parse(model.recog_time);

@@ -14,7 +14,7 @@ namespace DorbeBex.BLL
     {
         public string db_name;
         //处理时间  
-        private static int stime= ConfigurationManager.AppSettings["timer_KqJLDeal"] == null ? 120 : int.Parse(ConfigurationManager.AppSettings["timer_KqJLDeal"].ToString());
+        private static int stime= ConfigurationManager.AppSettings["timer_KqJLDeal"] == null ? 120 : int.Parse(ConfigurationManager.AppSettings["timer_KqJLDeal"]);
         private Timer timer = new Timer(60*1000);
         public static Dictionary<string, DBTimeInfo> dicDB = new Dictionary<string, DBTimeInfo>();
 
@@ -92,7 +92,6 @@ namespace DorbeBex.BLL
                 {
                     if (dicDB[db].update)
                     {
-                        DBTimeInfo info = dicDB[db];
                         // Modes "2" and "3" name the database in the call. Modes "1" and "4" use
                         // the default database of the connection, whatever db is.
                         if (TDM.DataFunction == "2" || TDM.DataFunction == "3")

@@ -15,7 +15,7 @@ namespace DorbeBex.BLL
     public class TimerLineMachines
     {
         //时间差距
-        private static int min = ConfigurationManager.AppSettings["MacTime"] == null ? 5 : int.Parse(ConfigurationManager.AppSettings["MacTime"].ToString());
+        private static int min = ConfigurationManager.AppSettings["MacTime"] == null ? 5 : int.Parse(ConfigurationManager.AppSettings["MacTime"]);
         /// <summary>
         /// 2-minute tick. With a 5-minute MacTime, writes to CNTTimes come about every 6 minutes
         /// for each active terminal.
@@ -34,7 +34,6 @@ namespace DorbeBex.BLL
         {
             try
             {
-                DateTime dte = dtCon;
                 lock (MacTimeLoack.objLock)
                 {
                     if (dicMac.ContainsKey(_mac.machine_sn))
@@ -43,7 +42,7 @@ namespace DorbeBex.BLL
                         // dte stays at the last write time, not the last contact. The flag turns on
                         // once more than min minutes have passed since the last write. Contacts inside
                         // the window turn it off again, even when a write is still pending.
-                        if (info.dte.AddMinutes(min) < dte)
+                        if (info.dte.AddMinutes(min) < dtCon)
                         {
                             dicMac[_mac.machine_sn].update = true;
                             dicMac[_mac.machine_sn].mac = _mac;
@@ -57,7 +56,7 @@ namespace DorbeBex.BLL
                     {
                         // The first contact from a terminal is always flagged, so the next tick writes
                         // CNTTimes.
-                        dicMac.Add(_mac.machine_sn, new MacTimeInfo(_mac, dte, true));
+                        dicMac.Add(_mac.machine_sn, new MacTimeInfo(_mac, dtCon, true));
                     }
                 }
             }

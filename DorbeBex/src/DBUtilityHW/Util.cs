@@ -30,8 +30,6 @@ namespace DBUtilityHW
                 // 定义集合   
                 List<T> ts = new List<T>();
 
-                // 获得此模型的类型   
-                Type type = typeof(T);
                 string tempName = "";
 
                 foreach (DataRow dr in dt.Rows)
@@ -123,7 +121,7 @@ namespace DBUtilityHW
             }
             else
             {
-                path = ConfigurationManager.AppSettings["HRServerPhotoPath"].ToString();
+                path = ConfigurationManager.AppSettings["HRServerPhotoPath"];
             }
 
             if (!Directory.Exists(path))
@@ -136,7 +134,7 @@ namespace DBUtilityHW
 
         public static string GetWebRootPath()
         {
-            string path = ConfigurationManager.AppSettings["WebRootPath"] == null ? "" : ConfigurationManager.AppSettings["WebRootPath"].ToString();
+            string path = ConfigurationManager.AppSettings["WebRootPath"] == null ? "" : ConfigurationManager.AppSettings["WebRootPath"];
             return path;
         }
 
@@ -923,7 +921,6 @@ namespace DBUtilityHW
             CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(), CryptoStreamMode.Write);
             cs.Write(inputByteArray, 0, inputByteArray.Length);
             cs.FlushFinalBlock();
-            StringBuilder ret = new StringBuilder();
             return System.Text.Encoding.Default.GetString(ms.ToArray());
 
 
