@@ -312,12 +312,12 @@ namespace DorbeBex.BLL
         {
             List<EmpBaseInfo> LstGongDi = new List<EmpBaseInfo>();
 
-            string strionKeyGongDi = "GetGongDiEmp_" + DeptID.ToString();
-            object TionObj = DataCache.GetCache(strionKeyGongDi);
+            string cacheKeyGongDi = "GetGongDiEmp_" + DeptID.ToString();
+            object cacheObjGongDi = DataCache.GetCache(cacheKeyGongDi);
 
-            if (TionObj != null)
+            if (cacheObjGongDi != null)
             {
-                LstGongDi = (List<EmpBaseInfo>)TionObj;
+                LstGongDi = (List<EmpBaseInfo>)cacheObjGongDi;
             }
             else
             {
@@ -339,7 +339,7 @@ namespace DorbeBex.BLL
                         }
                         );
                     }
-                    DataCache.SetCache(strionKeyGongDi, LstGongDi, DateTime.Now.AddMinutes(30d), TimeSpan.Zero);
+                    DataCache.SetCache(cacheKeyGongDi, LstGongDi, DateTime.Now.AddMinutes(30d), TimeSpan.Zero);
                 }
                 catch (Exception ex)
                 { }
