@@ -1,5 +1,5 @@
 // Stand-in for SQL Server, which can't be had here: a TDS listener on 127.0.0.1 that keeps each
-// database in a SQLite file and runs the T-SQL that this project sends (see shared sql-forms).
+// database in a SQLite file and runs the T-SQL that this project sends.
 //   dotnet SqlServerStandIn.dll --port 14330 --data <folder> --schema <Schema.sql> --db <Name> [--db <Name> ...]
 // Each database named is made from the schema when its file is new; the first is the default.
 using System.Net;

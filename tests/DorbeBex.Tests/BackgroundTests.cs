@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DorbeBex.Tests
 {
-    /// <summary>Jobs 10 to 12: the timers' handlers, raised here instead of waiting for their ticks.</summary>
+    /// <summary>The timers' handlers, raised here instead of waiting for their ticks.</summary>
     [Collection("service")]
     public class BackgroundTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DorbeBex.Tests
 {
-    /// <summary>Jobs 6 and 7: GetRequest hands out the commands queued in MachineOperComm, Return records their outcome.</summary>
+    /// <summary>GetRequest hands out the commands queued in MachineOperComm, Return records their outcome.</summary>
     [Collection("service")]
     public class CommandTests
     {

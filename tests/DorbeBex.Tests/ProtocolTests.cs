@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DorbeBex.Tests
 {
-    /// <summary>Jobs 4 to 9 of the terminal protocol, sent from sockets as a terminal sends them.</summary>
+    /// <summary>The terminal protocol, sent from sockets as a terminal sends them.</summary>
     [Collection("service")]
     public class ProtocolTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace DorbeBex.Tests
 {
-    /// <summary>Jobs 16 to 20, 22 and 23: the BLL's public calls and the data-access classes under them.</summary>
+    /// <summary>The BLL's public calls and the data-access classes under them.</summary>
     [Collection("service")]
     public class PublicCallTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DorbeBex.Tests
 {
-    /// <summary>Job 5: RecogniseResult records, stored as each mode says.</summary>
+    /// <summary>RecogniseResult records, stored as each mode says.</summary>
     [Collection("service")]
     public class RecordTests
     {

@@ -27,7 +27,7 @@ namespace DorbeBex.Tests
         }
     }
 
-    /// <summary>Jobs 1 to 3: DorbeBex.exe run as its users run it, as a service and as a window.</summary>
+    /// <summary>DorbeBex.exe run as its users run it, as a service and as a window.</summary>
     [Collection("service")]
     public class StartTests : IClassFixture<DisplayFixture>
     {

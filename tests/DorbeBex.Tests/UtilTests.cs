@@ -15,7 +15,7 @@ using HW = DBUtilityHW.Util;
 
 namespace DorbeBex.Tests
 {
-    /// <summary>Jobs 21, 24, 25 and 27: the helpers of DBUtilityHW.Util (the service) and DBUtility.Util (the library).</summary>
+    /// <summary>The helpers of DBUtilityHW.Util (the service) and DBUtility.Util (the library).</summary>
     [Collection("service")]
     public class UtilTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DorbeBex.Tests
 {
-    /// <summary>Job 26: DBUtility's web photo storage, run in Mono's ASP.NET host with a request of its own.</summary>
+    /// <summary>DBUtility's web photo storage, run in Mono's ASP.NET host with a request of its own.</summary>
     public class WebPhotoTests
     {
         [Fact]
